@@ -1,0 +1,9 @@
+namespace Safeguard.NVR.Core.LegacyInteractions
+{
+    public enum ImageSaveType
+    {
+        SaveOnMotion,
+        SaveContinously,
+        SaveNever
+    }
+}
