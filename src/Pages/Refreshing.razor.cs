@@ -1,11 +1,10 @@
-using BaseRemoteCalls;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.JSInterop;
 using NavigationUI;
 using System;
 using System.Threading.Tasks;
-using static BaseRemoteCalls.BaseRemoteCalls;
+using static SafeGuardWebApp.BaseRemoteCalls;
 using ILogger = SafeGuard.Core.Utilities.Logging.ILogger;
 
 namespace SafeGuardWebApp.Pages

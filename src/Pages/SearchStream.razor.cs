@@ -5,7 +5,6 @@ using SafeGuard.Core.Utilities.Logging;
 using SafeGuardWebApp.Shared;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using static BaseRemoteCalls.RemoteCallsServer.DatabaseHelper;
 
 namespace SafeGuardWebApp.Pages
 {

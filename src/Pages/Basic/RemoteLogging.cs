@@ -1,4 +1,3 @@
-using BaseRemoteCalls;
 using Newtonsoft.Json;
 using SafeGuard.Core.Utilities;
 using SafeGuard.Core.Utilities.Logging;

@@ -1,4 +1,3 @@
-using BaseRemoteCalls;
 using Microsoft.AspNetCore.Components;
 using NavigationUI;
 using SafeGuard.Core.Utilities.Logging;

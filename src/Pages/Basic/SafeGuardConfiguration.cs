@@ -1,4 +1,3 @@
-using BaseRemoteCalls;
 using Microsoft.AspNetCore.Components;
 using SafeGuard.Core.Utilities;
 using SafeGuardWebApp.Pages;
@@ -7,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static BaseRemoteCalls.BaseRemoteCalls;
+using static SafeGuardWebApp.BaseRemoteCalls;
 
 namespace SafeGuardWebApp
 {

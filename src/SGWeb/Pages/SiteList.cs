@@ -7,22 +7,14 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using BaseRemoteCalls;
 using SafeGuard.Core.Utilities;
-using SafeGuard.Core.Utilities.Math;
 using SafeGuard.Core.Utilities.Logging;
-using SafeGuard.Core.Utilities.Serialization;
-using SGAzure.Core;
 using SGAzure.WebAPI;
 using Newtonsoft.Json;
 using NavigationUI;
-using NavigationUI.BlazorControls;
-using NavigationUI.BlazorControls.DropDownMenu;
-using NavigationUI.BlazorControls.Slider;
-using NavigationUI.ToolTipUI;
 using SafeGuardWebApp.Models;
 using SafeGuardWebApp.Shared;
-using SafeGuardWebApp.Shared.GroupSelector;
+using static SafeGuardWebApp.Shared.GroupSelector;
 
 namespace SafeGuardWebApp.Pages
 {

@@ -1,6 +1,5 @@
-using BaseRemoteCalls;
+using static SafeGuardWebApp.BaseRemoteCalls;
 using Safeguard.NVR.Core.LegacyInteractions;
-using SafeGuardWebApp.Shared.LocalStorage;
 
 namespace SafeGuardWebApp
 {

@@ -1,4 +1,4 @@
-using BaseRemoteCalls;
+using static SafeGuardWebApp.BaseRemoteCalls;
 
 namespace SafeGuardWebApp
 {

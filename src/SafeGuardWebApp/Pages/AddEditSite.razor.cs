@@ -5,8 +5,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using NavigationUI;
 using SafeGuardWebApp.Shared;
-using static BaseRemoteCalls;
-using static PageManager;
+using static SafeGuardWebApp.BaseRemoteCalls;
 using static SafeGuardWebApp.Shared.GroupSelector;
 
 namespace SafeGuardWebApp.Pages

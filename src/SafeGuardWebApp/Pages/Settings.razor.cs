@@ -1,13 +1,9 @@
-using BaseRemoteCalls;
-using BlazorCustomControls.Shared;
-using BlazorInformationBox.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using NavigationUI;
-using NavigationUI.FixedNavigationUI;
+using static NavigationUI.FixedNavigationUI;
 using Newtonsoft.Json.Linq;
 using SafeGuard.Core.Utilities.Logging;
-using SafeGuardSecurityAPI;
 using SafeGuardWebApp.Shared;
 using System.Net.Http;
 

@@ -1,4 +1,4 @@
-using BaseRemoteCalls;
+using static SafeGuardWebApp.BaseRemoteCalls;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.CompilerServices;
 using Microsoft.AspNetCore.Components.Rendering;

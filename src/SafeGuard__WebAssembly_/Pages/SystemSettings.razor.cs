@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.WebAssembly.Http;
 using System;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using NavigationUI;
 using static NavigationUI.FixedNavigationUI;
 
 namespace SafeGuardWebApp.Pages

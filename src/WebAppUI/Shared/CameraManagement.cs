@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Collections.Generic;
-using BaseRemoteCalls;
+using static SafeGuardWebApp.BaseRemoteCalls;
 using SafeGuard.Core.Utilities.Logging;
 using Newtonsoft.Json;
 using System.Web;

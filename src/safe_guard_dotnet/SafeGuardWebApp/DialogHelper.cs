@@ -15,7 +15,7 @@ namespace SafeGuardWebApp
             _navui = navui;
         }
 
-        public async Task Show(string title, string text_content, DialogContent content, FixedNavigationUI.DialogButtons buttons, Action<string> button_clicked_cb, bool show_close, bool position_at_bottom)
+        public async Task Show(string title, string text_content = null, DialogContent content = null, FixedNavigationUI.DialogButtons buttons = FixedNavigationUI.DialogButtons.OK, Action<string> button_clicked_cb = null, bool show_close = false, bool position_at_bottom = false)
         {
             _navui.ShowDialog(title, text_content, content, buttons, button_clicked_cb, show_close, position_at_bottom);
 
@@ -26,7 +26,7 @@ namespace SafeGuardWebApp
             await _JSH.CloseRootDialog();
         }
 
-        public async Task ShowActionPending(string title, DialogContent content, Action cancel_click_cb = null, Action dialog_closed_cb = null)
+        public async Task ShowActionPending(string title, DialogContent content = null, Action cancel_click_cb = null, Action dialog_closed_cb = null)
         {
             _dialog_closed_cb = dialog_closed_cb;
             var ctsource = new CancellationTokenSource();

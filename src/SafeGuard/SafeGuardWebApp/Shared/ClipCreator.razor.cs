@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Web;
 using NavigationUI;
 using SafeGuard.Core.Utilities;
 using SafeGuard.Core.Utilities.Logging;
-using SGAzure.Cloud;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
