@@ -30,7 +30,7 @@ namespace SafeGuardStandIn
     /// <summary>A device-monitor entry (serial number -> address)</summary>
     public record MonitoredDevice(int ID, string SerialNumber, string IP, int Port, string Version);
 
-    public class CloudService
+    public partial class CloudService
     {
         public const string ENCRYPT_KEY_TEXT = "CALLENEX-Digital-vitals";
         private static readonly HttpClient _nvr_client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
@@ -51,8 +51,14 @@ namespace SafeGuardStandIn
         /// <summary>Table storage records keyed "location/name"</summary>
         public ConcurrentDictionary<string, string> Tables { get; } = new ConcurrentDictionary<string, string>();
 
+        // The routes of each area live in their own file.
+        partial void _MapLiveSearchRoutes(WebApplication app);
+        partial void _MapSetupAccountRoutes(WebApplication app);
+
         public void MapRoutes(WebApplication app)
         {
+            _MapLiveSearchRoutes(app);
+            _MapSetupAccountRoutes(app);
             app.MapGet("/config/{name}", (string name) =>
             {
                 string? value;

@@ -76,7 +76,7 @@ namespace SafeGuardStandIn
         }
     }
 
-    public class NvrDevice
+    public partial class NvrDevice
     {
         public const string NVR_TIME_FORMAT = "yyyy MM dd HH:mm:ss.fff";
         public static readonly TimeSpan SESSION_TIMEOUT = TimeSpan.FromMinutes(10);
@@ -107,7 +107,14 @@ namespace SafeGuardStandIn
             Rpcs["Users/IsAuthorizedRemoteView"] = _IsAuthorizedRemoteView;
             Rpcs["System/GetVersion"] = r => Version;
             Rpcs["Search/GetDaysDS"] = _GetDaysDS;
+            _AddLiveSearchRpcs();
+            _AddSetupRpcs();
         }
+
+        // The RPCs of each area live in their own file.
+        partial void _AddLiveSearchRpcs();
+        partial void _AddSetupRpcs();
+        partial void _MapLiveSearchRoutes(WebApplication app);
 
         public string SerialNumber { get; }
         public int Port { get; set; }
@@ -126,6 +133,7 @@ namespace SafeGuardStandIn
         public void MapRoutes(WebApplication app)
         {
             app.MapPost("/framegrab/{**path}", (Func<HttpContext, Task<IResult>>)HandleRpcAsync);
+            _MapLiveSearchRoutes(app);
         }
 
         /// <summary>POST /framegrab/Service/Method answers {"MethodResult": value}; "System/RestartCapture/" answers {"Result": value}</summary>
