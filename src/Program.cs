@@ -44,5 +44,6 @@ public partial class Program
         services.AddSingleton<IDialogHelper, DialogHelper>();
         services.AddSingleton<IByteArrayToImageSource, ByteArrayToImageSourceUsingBase64>();
         services.AddSingleton<CameraSourceManager>();
+        services.AddSingleton<ConnectionManager>();
     }
 }

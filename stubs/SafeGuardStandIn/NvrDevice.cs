@@ -11,6 +11,8 @@ namespace SafeGuardStandIn
         public int AuthorityLevel { get; set; }                 // UserLevel: Administrator 0, Standard 1, Disabled 2
         public int Authorization { get; set; }                  // UserAuthority flags, All = 127
         public Dictionary<int, bool> CameraAccess { get; set; } = new Dictionary<int, bool>();
+        public bool DefaultUser { get; set; }                   // the NVR's default user (cannot be removed)
+        public DateTime LastLoginTime { get; set; }             // local time of the last Users/IsAuthorizedRemoteView; default when never
     }
 
     public record NvrRecording(DateTime Start, DateTime End);
@@ -84,7 +86,7 @@ namespace SafeGuardStandIn
         public NvrDevice(string serial_number)
         {
             SerialNumber = serial_number;
-            Users.Add(new NvrUser { Username = "admin", Password = "admin", AuthorityLevel = 0, Authorization = 127 });
+            Users.Add(new NvrUser { Username = "admin", Password = "admin", AuthorityLevel = 0, Authorization = 127, DefaultUser = true });
             Users.Add(new NvrUser { Username = "user", Password = "user", AuthorityLevel = 1, Authorization = 1 | 8 | 64 });
 
             DateTime today = DateTime.Today;
@@ -203,6 +205,7 @@ namespace SafeGuardStandIn
             }
             string session_id = Guid.NewGuid().ToString("N");
             Sessions[session_id] = new NvrSession { Username = user.Username, LastUsed = DateTime.Now };
+            user.LastLoginTime = DateTime.Now;
             return "Authorized," + session_id;
         }
 

@@ -26,7 +26,7 @@ namespace SafeGuardStandIn
             {
                 for (int i = 0; i < nvrPorts.Length; i++)
                 {
-                    var nvr = new NvrDevice("SG" + (1000 + i));
+                    var nvr = new NvrDevice("SG" + (1000 + i)) { Cloud = stand_in.Cloud };
                     nvr.Port = await stand_in._StartAppAsync(nvrPorts[i], nvr.MapRoutes);
                     nvr.Url = "http://127.0.0.1:" + nvr.Port;
                     stand_in.Nvrs.Add(nvr);

@@ -1,15 +1,27 @@
+extern alias standin;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
+using NavigationUI;
+using SafeGuardWebApp.Shared;
+using standin::SafeGuardStandIn;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SafeGuardWebApp.Tests
 {
     /// <summary>
-    /// A bunit context holding the program's own registrations, with the browser's JS in loose mode.
+    /// A bunit context holding the program's own registrations, with the browser's JS in loose mode,
+    /// a localStorage that keeps what is written to it, and the browser's credential encryption.
     /// </summary>
     public abstract class AppTestContext : BunitContext
     {
         protected AppTestContext(string cloudAddress = "http://127.0.0.1:9")
         {
             JSInterop.Mode = JSRuntimeMode.Loose;
+            JSInterop.AddInvocationHandler(new LocalStorageHandler(JSInterop));
             Program.AddServices(Services, "http://localhost/", cloudAddress);
         }
 
@@ -18,7 +30,117 @@ namespace SafeGuardWebApp.Tests
         /// <summary>What the browser's localStorage holds for a key.</summary>
         protected void StoreLocally(string key, string json)
         {
-            JSInterop.Setup<string>("localStorage.getItem", key).SetResult(json);
+            JSInterop.JSRuntime.InvokeVoidAsync("localStorage.setItem", key, json);
+        }
+
+        /// <summary>Waits for the app to navigate to this address (relative to the app's base).</summary>
+        protected void AssertNavigatedTo(string address, int seconds = 5)
+        {
+            SpinWait.SpinUntil(() => Navigation.Uri == "http://localhost/" + address, TimeSpan.FromSeconds(seconds));
+            Assert.Equal("http://localhost/" + address, Navigation.Uri);
+        }
+
+        /// <summary>Renders a page inside the app's layout, as the router does.</summary>
+        protected IRenderedComponent<MainLayout> RenderPage<TPage>(params (string Name, object Value)[] parameters) where TPage : IComponent
+        {
+            return Render<MainLayout>(p => p.Add(l => l.Body, b =>
+            {
+                b.OpenComponent<TPage>(0);
+                foreach (var parameter in parameters)
+                {
+                    b.AddAttribute(1, parameter.Name, parameter.Value);
+                }
+                b.CloseComponent();
+            }));
+        }
+
+        /// <summary>
+        /// Runs one tick of a page's timer on the renderer's dispatcher, having stopped the timer itself.
+        /// In the browser, WebAssembly runs timer callbacks on its one thread, so the pages call
+        /// StateHasChanged from them; the test renderer only accepts that on its dispatcher.
+        /// </summary>
+        protected static void Tick<T>(IRenderedComponent<T> page, string callback, string timer_field = "_timer") where T : IComponent
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            Timer timer = null;
+            SpinWait.SpinUntil(() => (timer = typeof(T).GetField(timer_field, flags).GetValue(page.Instance) as Timer) != null, TimeSpan.FromSeconds(10));
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
+            page.InvokeAsync(() => typeof(T).GetMethod(callback, flags).Invoke(page.Instance, new object[] { null }));
+        }
+
+        /// <summary>The button with this text inside the elements the selector finds.</summary>
+        protected static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> cut, string scope, string text) where T : IComponent
+        {
+            return cut.FindAll(scope + " button").First(b => b.TextContent.Trim() == text);
+        }
+
+        /// <summary>The input of the input group labelled with this text.</summary>
+        protected static AngleSharp.Dom.IElement Field<T>(IRenderedComponent<T> cut, string label) where T : IComponent
+        {
+            return cut.FindAll(".input-group").First(g => g.QuerySelector(".input-group-text")?.TextContent.Trim() == label).QuerySelector("input, select");
+        }
+
+        /// <summary>Answers localStorage.getItem with the last value setItem wrote for that key.</summary>
+        private class LocalStorageHandler : JSRuntimeInvocationHandlerBase<string>
+        {
+            private readonly BunitJSInterop _interop;
+
+            public LocalStorageHandler(BunitJSInterop interop) : base(i => i.Identifier == "localStorage.getItem", false)
+            {
+                _interop = interop;
+            }
+
+            protected override Task<string> HandleAsync(JSRuntimeInvocation invocation)
+            {
+                base.HandleAsync(invocation);
+                var write = _interop.Invocations["localStorage.setItem"].LastOrDefault(i => Equals(i.Arguments[0], invocation.Arguments[0]));
+                return Task.FromResult((string)write.Arguments?[1]);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A context whose cloud and NVRs are the stand-in server, started on free loopback ports.
+    /// </summary>
+    public abstract class StandInTestContext : AppTestContext, IClassFixture<StandInFixture>
+    {
+        protected StandInTestContext(StandInFixture fixture) : base(fixture.Server.CloudUrl)
+        {
+            Server = fixture.Server;
+            JSInterop.Setup<string>("sgHelper.encrypt", _ => true).SetResult(null);
+            foreach (var text in new[] { "admin", "user", "wrong" })
+            {
+                JSInterop.Setup<string>("sgHelper.encrypt", text).SetResult(Encrypt(text));
+            }
+        }
+
+        protected StandIn Server { get; }
+
+        /// <summary>The browser's EncryptAsync: AES-GCM with the SHA-256 of the shared key text, base64(iv, cipher, tag).</summary>
+        private static string Encrypt(string text)
+        {
+            byte[] iv = RandomNumberGenerator.GetBytes(12);
+            byte[] plain = Encoding.UTF8.GetBytes(text);
+            byte[] cipher = new byte[plain.Length];
+            byte[] tag = new byte[16];
+            using var aes = new AesGcm(SHA256.HashData(Encoding.UTF8.GetBytes(CloudService.ENCRYPT_KEY_TEXT)), 16);
+            aes.Encrypt(iv, plain, cipher, tag);
+            return Convert.ToBase64String(iv.Concat(cipher).Concat(tag).ToArray());
+        }
+    }
+
+    public class StandInFixture : IAsyncLifetime
+    {
+        public StandIn Server { get; private set; }
+
+        public async Task InitializeAsync()
+        {
+            Server = await StandIn.StartAsync(0, 0, 0);
+        }
+
+        public async Task DisposeAsync()
+        {
+            await Server.DisposeAsync();
         }
     }
 }

@@ -36,11 +36,11 @@ namespace SafeGuardWebApp.Tests
         public void Root_and_unknown_addresses_land_on_the_site_list()
         {
             Render<SafeGuardWebApp.Pages.Index>();
-            Assert.Equal("http://localhost/sitelist", Navigation.Uri);
+            AssertNavigatedTo("sitelist");
 
             Navigation.NavigateTo("/no/such/page");
             Render<App>();
-            Assert.Equal("http://localhost/sitelist", Navigation.Uri);
+            AssertNavigatedTo("sitelist");
         }
 
         [Fact]

@@ -18,8 +18,8 @@ namespace SafeGuardWebApp.Tests
             cut.Find("select").Change("15");
             Services.GetRequiredService<FixedNavigationUI>().GetBottomBarButtons().SelectionButtons.Single(b => b.DisplayText == "Save").Callback("Save");
 
-            cut.WaitForAssertion(() => Assert.Equal("http://localhost/sitelist", Navigation.Uri));
-            var saved = JSInterop.Invocations["localStorage.setItem"].Single(i => (string)i.Arguments[0] == "settings");
+            AssertNavigatedTo("sitelist");
+            var saved = JSInterop.Invocations["localStorage.setItem"].Last(i => (string)i.Arguments[0] == "settings");
             var settings = System.Text.Json.JsonSerializer.Deserialize<SystemConfigurationSettings>((string)saved.Arguments[1]);
             Assert.True(settings.AutoHideBottomMenu && settings.ShowTime);
             Assert.Equal(15, settings.AutoHideTimeout);
@@ -34,8 +34,8 @@ namespace SafeGuardWebApp.Tests
             cut.WaitForAssertion(() => Assert.Equal(2, Services.GetRequiredService<FixedNavigationUI>().GetBottomBarButtons().SelectionButtons.Count));
             Services.GetRequiredService<FixedNavigationUI>().GetBottomBarButtons().SelectionButtons.Single(b => b.DisplayText == "Cancel").Callback("Cancel");
 
-            Assert.Equal("http://localhost/sitelist", Navigation.Uri);
-            Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "localStorage.setItem");
+            AssertNavigatedTo("sitelist");
+            Assert.Empty(JSInterop.Invocations["localStorage.setItem"]);
         }
 
         private static AngleSharp.Dom.IElement _Checkbox(IRenderedComponent<SystemSettings> cut, string label)

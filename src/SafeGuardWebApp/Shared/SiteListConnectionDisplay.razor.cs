@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using System;
+using SafeGuardWebApp.Models;
 
 namespace SafeGuardWebApp.Shared
 {

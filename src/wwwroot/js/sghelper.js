@@ -22,6 +22,15 @@ window.sgHelper = (function () {
         return bootstrap.Modal.getOrCreateInstance(el);
     }
 
+    // Bootstrap ignores show()/hide() while a modal is still animating: run it once the animation ends.
+    function whenSettled(id, m, action) {
+        if (m._isTransitioning) {
+            byId(id).addEventListener(m._isShown ? "shown.bs.modal" : "hidden.bs.modal", () => action(m), { once: true });
+        } else {
+            action(m);
+        }
+    }
+
     function intersect(a, b) {
         return {
             left: Math.max(a.left, b.left), top: Math.max(a.top, b.top),
@@ -88,19 +97,22 @@ window.sgHelper = (function () {
         showDialog(id, dotnetRef) {
             const m = modal(id);
             if (!m) return;
-            if (dotnetRef) {
-                byId(id).addEventListener("hidden.bs.modal",
-                    () => dotnetRef.invokeMethodAsync("DialogClosed", id), { once: true });
-            }
-            m.show();
+            whenSettled(id, m, (d) => {
+                if (dotnetRef) {
+                    byId(id).addEventListener("hidden.bs.modal",
+                        () => dotnetRef.invokeMethodAsync("DialogClosed", id), { once: true });
+                }
+                d.show();
+            });
         },
 
         closeDialog(id) {
             const el = byId(id);
-            if (el) bootstrap.Modal.getInstance(el)?.hide();
+            const m = el ? bootstrap.Modal.getInstance(el) : null;
+            if (m) whenSettled(id, m, (d) => d.hide());
         },
 
-        showRootDialog() { modal(ROOT_DIALOG_ID)?.show(); },
+        showRootDialog() { window.sgHelper.showDialog(ROOT_DIALOG_ID); },
 
         closeRootDialog() { window.sgHelper.closeDialog(ROOT_DIALOG_ID); },
 

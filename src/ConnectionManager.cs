@@ -1,0 +1,9 @@
+namespace SafeGuardWebApp
+{
+    /// <summary>
+    /// Injected by Refreshing, which uses none of its members.
+    /// </summary>
+    public class ConnectionManager
+    {
+    }
+}
