@@ -806,6 +806,9 @@ namespace SafeGuardWebApp
                 arguments = result.Result;
 
             if (arguments == "no error")
+                _BaseRemoteCalls.ResetResponseCache(connection, "Search/GetNames");
+
+            if (arguments == "no error")
                 arguments = string.Empty;
 
             return arguments;

@@ -23,6 +23,15 @@ namespace SafeGuardWebApp.Tests
             JSInterop.Mode = JSRuntimeMode.Loose;
             JSInterop.AddInvocationHandler(new LocalStorageHandler(JSInterop));
             Program.AddServices(Services, "http://localhost/", cloudAddress);
+            typeof(Bunit.Rendering.BunitRenderer).GetField("<Dispatcher>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Renderer, _dispatcher);
+        }
+
+        private readonly BrowserThreadDispatcher _dispatcher = new BrowserThreadDispatcher();
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            _dispatcher.Dispose();
         }
 
         protected NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
@@ -55,9 +64,8 @@ namespace SafeGuardWebApp.Tests
         }
 
         /// <summary>
-        /// Runs one tick of a page's timer on the renderer's dispatcher, having stopped the timer itself.
-        /// In the browser, WebAssembly runs timer callbacks on its one thread, so the pages call
-        /// StateHasChanged from them; the test renderer only accepts that on its dispatcher.
+        /// Runs one tick of a page's timer on the browser thread, having stopped the timer itself:
+        /// in the browser, WebAssembly runs timer callbacks on its one thread too.
         /// </summary>
         protected static void Tick<T>(IRenderedComponent<T> page, string callback, string timer_field = "_timer") where T : IComponent
         {

@@ -162,7 +162,7 @@ namespace SafeGuardWebApp
             return await GetStorage().Read("settings", new SystemConfigurationSettings());
         }
 
-        public async Task<T?> GetSiteData<T>(string connection_id, SitedDataEnumeration name, T? default_value)
+        public async Task<T?> GetSiteData<T>(string connection_id, SitedDataEnumeration name, T? default_value = default)
         {
             T? ret = default_value;
 

@@ -33,7 +33,7 @@ namespace SafeGuardWebApp
         /// <param name="name">name of the enumeration as stored in SitedDataEnumeration</param>
         /// <param name="default_value">to be returned if the value is not found or incorrect type</param>
         /// <returns></returns>
-        Task<T?> GetSiteData<T>(string connection_id, SitedDataEnumeration name, T? default_value);
+        Task<T?> GetSiteData<T>(string connection_id, SitedDataEnumeration name, T? default_value = default);
 
         /// <summary>
         /// Sets the value of the requested field in the currently selected site

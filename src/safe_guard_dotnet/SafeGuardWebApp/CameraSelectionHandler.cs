@@ -125,7 +125,7 @@ namespace SafeGuardWebApp
 
                     var loadingimagetimer = new OperationTimer().Start(_logger, "NameCameras", "_timer_cb", "");
 
-                    var imgbytes = await SGRemoteCalls.GetSampleImage(_connection, id);
+                    var imgbytes = await SGRemoteCalls.GetSampleImage(_connection, id, 2);
                     
                     if (imgbytes.Length > 0)
                     {
