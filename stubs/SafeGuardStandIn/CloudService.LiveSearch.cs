@@ -13,6 +13,9 @@ namespace SafeGuardStandIn
         public static readonly TimeSpan CLIP_PROCESSING_TIME = TimeSpan.FromSeconds(20);
         private static readonly string[] _forwarded_response_headers = { "Content-Type", "Content-Length", "Content-Range", "Accept-Ranges", "Last-Modified", "ETag" };
 
+        /// <summary>The NVRs connected to the relay: it reaches them even where their monitored address does not answer</summary>
+        public List<NvrDevice> RelayedNvrs { get; } = new List<NvrDevice>();
+
         /// <summary>Relay tokens (ServiceBusAuthorization) -> serial number and expiry</summary>
         private readonly ConcurrentDictionary<string, (string Serial, DateTime Expires)> _relay_tokens = new ConcurrentDictionary<string, (string, DateTime)>();
 
@@ -117,7 +120,8 @@ namespace SafeGuardStandIn
 
             string path = context.Request.Path.Value!;
             path = path.Substring(path.IndexOf("/framegrab/", StringComparison.OrdinalIgnoreCase));
-            using var forward = new HttpRequestMessage(new HttpMethod(context.Request.Method), $"http://{device.IP}:{device.Port}{path}{context.Request.QueryString}");
+            string nvr_url = RelayedNvrs.FirstOrDefault(n => n.SerialNumber == device.SerialNumber)?.Url ?? $"http://{device.IP}:{device.Port}";
+            using var forward = new HttpRequestMessage(new HttpMethod(context.Request.Method), nvr_url + path + context.Request.QueryString);
             if (HttpMethods.IsPost(context.Request.Method))
             {
                 forward.Content = new StreamContent(context.Request.Body);

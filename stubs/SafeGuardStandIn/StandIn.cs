@@ -30,6 +30,7 @@ namespace SafeGuardStandIn
                     nvr.Port = await stand_in._StartAppAsync(nvrPorts[i], nvr.MapRoutes);
                     nvr.Url = "http://127.0.0.1:" + nvr.Port;
                     stand_in.Nvrs.Add(nvr);
+                    stand_in.Cloud.RelayedNvrs.Add(nvr);
                     stand_in.Cloud.Devices[nvr.SerialNumber] = new MonitoredDevice(i + 1, nvr.SerialNumber, "127.0.0.1", nvr.Port, nvr.Version);
                 }
                 stand_in.Cloud.Port = await stand_in._StartAppAsync(cloudPort, stand_in.Cloud.MapRoutes);

@@ -32,6 +32,7 @@ namespace SafeGuardWebApp.Tests
         {
             base.Dispose(disposing);
             _dispatcher.Dispose();
+            Assert.Empty(_dispatcher.Errors);
         }
 
         protected NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
@@ -80,6 +81,12 @@ namespace SafeGuardWebApp.Tests
         protected static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> cut, string scope, string text) where T : IComponent
         {
             return cut.FindAll(scope + " button").First(b => b.TextContent.Trim() == text);
+        }
+
+        /// <summary>Clicks the button with this text, found and clicked in one go on the browser thread.</summary>
+        protected static void Click<T>(IRenderedComponent<T> cut, string scope, string text) where T : IComponent
+        {
+            cut.InvokeAsync(() => Button(cut, scope, text).Click()).Wait();
         }
 
         /// <summary>The input of the input group labelled with this text.</summary>

@@ -20,11 +20,21 @@ namespace SafeGuardWebApp.Tests
                 SynchronizationContext.SetSynchronizationContext(context);
                 foreach (var work in _work.GetConsumingEnumerable())
                 {
-                    work();
+                    try
+                    {
+                        work();
+                    }
+                    catch (Exception e)
+                    {
+                        Errors.Enqueue(e);
+                    }
                 }
             }) { IsBackground = true, Name = "browser" };
             _thread.Start();
         }
+
+        /// <summary>What the pages left unhandled (the browser would show its error bar).</summary>
+        public ConcurrentQueue<Exception> Errors { get; } = new ConcurrentQueue<Exception>();
 
         public override bool CheckAccess() => Thread.CurrentThread == _thread;
 
