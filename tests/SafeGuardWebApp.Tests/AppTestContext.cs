@@ -64,19 +64,6 @@ namespace SafeGuardWebApp.Tests
             }));
         }
 
-        /// <summary>
-        /// Runs one tick of a page's timer on the browser thread, having stopped the timer itself:
-        /// in the browser, WebAssembly runs timer callbacks on its one thread too.
-        /// </summary>
-        protected static void Tick<T>(IRenderedComponent<T> page, string callback, string timer_field = "_timer") where T : IComponent
-        {
-            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-            Timer timer = null;
-            SpinWait.SpinUntil(() => (timer = typeof(T).GetField(timer_field, flags).GetValue(page.Instance) as Timer) != null, TimeSpan.FromSeconds(10));
-            timer.Change(Timeout.Infinite, Timeout.Infinite);
-            page.InvokeAsync(() => typeof(T).GetMethod(callback, flags).Invoke(page.Instance, new object[] { null }));
-        }
-
         /// <summary>The button with this text inside the elements the selector finds.</summary>
         protected static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> cut, string scope, string text) where T : IComponent
         {
@@ -87,6 +74,20 @@ namespace SafeGuardWebApp.Tests
         protected static void Click<T>(IRenderedComponent<T> cut, string scope, string text) where T : IComponent
         {
             cut.InvokeAsync(() => Button(cut, scope, text).Click()).Wait();
+        }
+
+        /// <summary>Finds and acts on elements in one go on the browser thread (pages that re-render all the time).</summary>
+        protected static void Act<T>(IRenderedComponent<T> cut, Action action, int seconds = 5) where T : IComponent
+        {
+            cut.WaitForAssertion(() => cut.InvokeAsync(action).Wait(), TimeSpan.FromSeconds(seconds));
+        }
+
+        /// <summary>The browser hides the dialog: what JavascriptHelper.ShowDialog asked to hear of it is told.</summary>
+        protected void DialogHidden(string name)
+        {
+            var listener = JSInterop.Invocations["sgHelper.showDialog"].Last(i => (string)i.Arguments[0] == name).Arguments[1];
+            var target = listener.GetType().GetProperty("Value").GetValue(listener);
+            ((Task)target.GetType().GetMethod("DialogClosed").Invoke(target, new object[] { name })).Wait();
         }
 
         /// <summary>The input of the input group labelled with this text.</summary>

@@ -1,11 +1,12 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 
 namespace SafeGuardWebApp.Tests
 {
     /// <summary>
-    /// Runs all the renderer's work, and the continuations of what it starts, on one thread, as
-    /// WebAssembly does in the browser: the pages rely on that (StateHasChanged from their own
-    /// callbacks, locks held across awaits).
+    /// Runs all the renderer's work, the continuations of what it starts and the callbacks of the
+    /// timers it creates on one thread, as WebAssembly does in the browser: the pages rely on that
+    /// (StateHasChanged from their timer callbacks, locks held across awaits).
     /// </summary>
     public sealed class BrowserThreadDispatcher : Dispatcher, IDisposable
     {
@@ -18,11 +19,13 @@ namespace SafeGuardWebApp.Tests
             _thread = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(context);
+                _browser.Value = this;
                 foreach (var work in _work.GetConsumingEnumerable())
                 {
                     try
                     {
                         work();
+                        _RedirectTimers(context);
                     }
                     catch (Exception e)
                     {
@@ -74,6 +77,62 @@ namespace SafeGuardWebApp.Tests
             }
             return result.Task;
         }
+
+        #region Timers
+
+        private static readonly AsyncLocal<BrowserThreadDispatcher> _browser = new AsyncLocal<BrowserThreadDispatcher>();
+        private static readonly Assembly _core = typeof(Timer).Assembly;
+        private static readonly BindingFlags _fields = BindingFlags.NonPublic | BindingFlags.Instance;
+        private static readonly Type _timer_type = _core.GetType("System.Threading.TimerQueueTimer");
+
+        /// <summary>
+        /// Has the callbacks of the timers created on this thread (and in what it started) run on this thread.
+        /// </summary>
+        private void _RedirectTimers(SynchronizationContext context)
+        {
+            var queues = (Array)_core.GetType("System.Threading.TimerQueue").GetProperty("Instances", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            foreach (var queue in queues)
+            {
+                using (((Lock)queue.GetType().GetProperty("SharedLock", _fields | BindingFlags.Public).GetValue(queue)).EnterScope())
+                {
+                    foreach (var list in new[] { "_shortTimers", "_longTimers" })
+                    {
+                        for (var timer = queue.GetType().GetField(list, _fields).GetValue(queue); timer != null; timer = _timer_type.GetField("_next", _fields).GetValue(timer))
+                        {
+                            var callback = (TimerCallback)_timer_type.GetField("_timerCallback", _fields).GetValue(timer);
+                            var owner = _timer_type.GetField("_executionContext", _fields).GetValue(timer) as ExecutionContext;
+                            if (callback.Target is not TimerRedirect && owner != null && _OwnedBy(owner))
+                            {
+                                _timer_type.GetField("_timerCallback", _fields).SetValue(timer, (TimerCallback)new TimerRedirect(callback, context).Run);
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private bool _OwnedBy(ExecutionContext owner)
+        {
+            bool owned = false;
+            ExecutionContext.Run(owner, _ => owned = _browser.Value == this, null);
+            return owned;
+        }
+
+        private sealed class TimerRedirect
+        {
+            private readonly TimerCallback _callback;
+            private readonly SynchronizationContext _context;
+
+            public TimerRedirect(TimerCallback callback, SynchronizationContext context)
+            {
+                _callback = callback;
+                _context = context;
+            }
+
+            public void Run(object state) => _context.Post(s => _callback(s), state);
+        }
+
+        #endregion
 
         /// <summary>False once the browser is closed.</summary>
         private bool _TryAdd(Action work)

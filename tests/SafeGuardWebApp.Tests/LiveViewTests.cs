@@ -33,26 +33,30 @@ namespace SafeGuardWebApp.Tests
             return _Open(site);
         }
 
-        private IRenderedComponent<MainLayout> _Open(ConnectionInformation site, string camera = null)
+        private IRenderedComponent<MainLayout> _Open(ConnectionInformation site, bool connects = true)
         {
-            var cut = RenderPage<MultiCameraView>(("SiteID", site.ID), ("CameraID", camera));
-            Tick(cut.FindComponent<MultiCameraView>(), "_time_cb");
+            var cut = RenderPage<MultiCameraView>(("SiteID", site.ID), ("CameraID", null));
+            if (connects)
+            {
+                cut.WaitForAssertion(() => Assert.Equal("ConnectionsSearchOptions", cut.Find("#navui_bottombar").TextContent), TimeSpan.FromSeconds(10));
+            }
             return cut;
         }
 
         private List<CameraSourceManager.CameraSource> _Tiles => Services.GetRequiredService<CameraSourceManager>().Sources.Where(s => !s.IsSpacer()).ToList();
 
-        /// <summary>Lets the live loop fetch each tile once; returns the names the tiles show.</summary>
+        /// <summary>Waits for the live loop to fetch each tile again; returns the names the tiles show.</summary>
         private List<string> _Refresh(IRenderedComponent<MainLayout> cut)
         {
-            var page = cut.FindComponent<MultiCameraView>();
-            cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll("article img")), TimeSpan.FromSeconds(5));
-            foreach (var tile in _Tiles)
-            {
-                tile.ImageURL = string.Empty;
-                Tick(page, "_time_cb");
-                cut.WaitForAssertion(() => Assert.StartsWith("data:image/jpeg;base64,iVBORw0KGgo", tile.ImageURL));
-            }
+            cut.WaitForAssertion(() => Assert.NotEmpty(_Tiles), TimeSpan.FromSeconds(5));
+            cut.InvokeAsync(() => _Tiles.ForEach(t => t.ImageURL = string.Empty)).Wait();
+            cut.WaitForAssertion(() => Assert.All(_Tiles, t => Assert.StartsWith("data:image/jpeg;base64,iVBORw0KGgo", t.ImageURL)), TimeSpan.FromSeconds(5));
+            cut.WaitForAssertion(() => Assert.Equal(_Tiles.Select(t => t.Name), _Names(cut)));
+            return _Names(cut);
+        }
+
+        private static List<string> _Names(IRenderedComponent<MainLayout> cut)
+        {
             return cut.FindAll("[draggable=true] div[style*=left]").Select(d => d.TextContent.Trim()).ToList();
         }
 
@@ -60,8 +64,8 @@ namespace SafeGuardWebApp.Tests
 
         private void _Option(IRenderedComponent<MainLayout> cut, string item)
         {
-            Button(cut, "#navui_bottombar", "Options").Click();
-            Button(cut, "#menudialog", item).Click();
+            Click(cut, "#navui_bottombar", "Options");
+            cut.WaitForAssertion(() => Click(cut, "#menudialog", item));
         }
 
         [Fact]
@@ -95,7 +99,7 @@ namespace SafeGuardWebApp.Tests
             {
                 foreach (var (site, reason) in new[] { (_Site(password: "wrong"), "Not Authorized"), (_Site(port: 9), "Network Error"), (_Site(user: "user", password: "user"), "Not Authorized For Any Cameras.") })
                 {
-                    var cut = _Open(site);
+                    var cut = _Open(site, false);
                     cut.WaitForAssertion(() => Assert.Equal("Connection Failed" + site.SiteName + reason + "Ok", _RootDialog(cut)), TimeSpan.FromSeconds(8));
                     Click(cut, "#navui_root_dialog", "Ok");
                     AssertNavigatedTo("sitelist");
@@ -140,14 +144,14 @@ namespace SafeGuardWebApp.Tests
             cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("[draggable=true]").Count), TimeSpan.FromSeconds(5));
             Assert.Equal(new[] { "Camera 1", "Camera 2", "Camera 3", "Camera 4" }, _Refresh(cut));
 
-            cut.InvokeAsync(() => cut.FindAll("[draggable=true]")[2].Click()).Wait();
+            Act(cut, () => cut.FindAll("[draggable=true]")[2].Click());
             cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("[draggable=true]")));
             Assert.Equal("Camera 3", cut.Find("article div[style*=left]").TextContent.Trim());
-            cut.InvokeAsync(() => cut.Find("article div[id^=cameraelement]").Click()).Wait();
+            Act(cut, () => cut.Find("article div[id^=cameraelement]").Click());
             cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("[draggable=true]").Count));
 
-            cut.InvokeAsync(() => cut.FindAll("[draggable=true]")[0].DragStart()).Wait();
-            cut.InvokeAsync(() => cut.FindAll("[draggable=true]")[1].Drop()).Wait();
+            Act(cut, () => cut.FindAll("[draggable=true]")[0].DragStart());
+            Act(cut, () => cut.FindAll("[draggable=true]")[1].Drop());
             cut.WaitForAssertion(() => Assert.Equal(new[] { 1, 0, 2, 3 }, _Tiles.Select(t => t.CameraID)));
 
             cut = await _Reopen(site);
@@ -179,6 +183,105 @@ namespace SafeGuardWebApp.Tests
             {
                 user.Authorization = 1 | 8 | 64;
             }
+        }
+
+        [Fact]
+        public void Name_cameras_saves_the_changed_names_to_the_NVR_and_the_tiles_show_them()
+        {
+            var nvr = Server.Nvrs[1];
+            var cut = _Open(_Site(nvr: 1));
+            Assert.Equal("Camera 2", _Refresh(cut)[1]);
+            _Option(cut, "Name Cameras");
+            cut.WaitForAssertion(() => Assert.Equal("Camera 2", cut.FindAll("#namecameras input.form-control")[2].GetAttribute("value")), TimeSpan.FromSeconds(5));
+            Assert.All(cut.FindAll("#namecameras img"), i => Assert.StartsWith("data:image/jpeg;base64,", i.GetAttribute("src")));
+            try
+            {
+                Act(cut, () => cut.FindAll("#namecameras input.form-control")[2].Change("Back Door"));
+                Click(cut, "#namecameras .modal-footer", "Save");
+                cut.WaitForAssertion(() => Assert.Equal("Back Door", nvr.Cameras[1].Name), TimeSpan.FromSeconds(5));
+                DialogHidden("namecameras");
+                cut.WaitForAssertion(() => Assert.Equal("Back Door", _Names(cut)[1]), TimeSpan.FromSeconds(5));
+            }
+            finally
+            {
+                nvr.Cameras[1].Name = "Camera 2";
+            }
+        }
+
+        [Fact]
+        public void Show_hide_cameras_needs_one_camera_and_keeps_the_choice_per_site()
+        {
+            var site = _Site();
+            var cut = _Open(site);
+            _Refresh(cut);
+            _Option(cut, "Show/Hide Cameras");
+            cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("#multicameraselector input[type=checkbox][checked]").Count), TimeSpan.FromSeconds(5));
+            Click(cut, "#multicameraselector .modal-footer", "Clear All");
+            Click(cut, "#multicameraselector .modal-footer", "Save");
+            cut.WaitForAssertion(() => Assert.Equal("ErrorMust select at least one cameraOk", _RootDialog(cut)));
+
+            Act(cut, () => cut.FindAll("#multicameraselector input[type=checkbox]")[3].Change(true));
+            Click(cut, "#multicameraselector .modal-footer", "Save");
+            cut.WaitForAssertion(() => Assert.Equal(new[] { 3 }, _Tiles.Select(t => t.CameraID)));
+            Assert.Equal(new[] { 3 }, Config.GetSiteData<List<int>>(site.ID, SitedDataEnumeration.DisplayCameras).Result);
+        }
+
+        [Fact]
+        public async Task Change_view_is_kept_per_site_and_system_information_and_settings_open()
+        {
+            var site = _Site();
+            var cut = _Open(site);
+            _Refresh(cut);
+            _Option(cut, "Change View");
+            Act(cut, () => cut.FindAll("#viewmodeoptions input[type=checkbox]")[1].Change(true));
+            Act(cut, () => cut.FindAll("#viewmodeoptions select")[0].Change("1"));
+            Act(cut, () => cut.FindAll("#viewmodeoptions select")[1].Change("3"));
+            Click(cut, "#viewmodeoptions .modal-footer", "Save");
+            cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("article button").Count(b => b.TextContent is "Back" or "Next")));
+            var view = await Config.GetSiteData<ViewModeOptions.ViewChangeArgs>(site.ID, SitedDataEnumeration.SplitModeParams);
+            Assert.Equal((true, 1, 3), (view.ViewModeGrid, view.Rows, view.Columns));
+
+            _Option(cut, "System Information");
+            cut.WaitForAssertion(() => Assert.Equal(Server.Nvrs[0].SerialNumber, Field(cut, "Serial Number").GetAttribute("value")), TimeSpan.FromSeconds(5));
+            Assert.Equal(("10.240", "Direct (IP Address)"), (Field(cut, "Version").GetAttribute("value"), Field(cut, "Connection Mode").GetAttribute("value")));
+
+            _Option(cut, "System Settings");
+            AssertNavigatedTo($"settings/{site.ID}");
+        }
+
+        [Fact]
+        public async Task A_start_camera_is_set_in_single_view_and_reset_in_the_grid()
+        {
+            var site = _Site();
+            var cut = _Open(site);
+            _Refresh(cut);
+            Act(cut, () => cut.FindAll("[draggable=true]")[2].Click());
+            _Option(cut, "Set As Start Camera");
+            cut.WaitForAssertion(() => Click(cut, "#navui_root_dialog", "Yes"));
+            cut.WaitForAssertion(() => Assert.Equal(2, Config.LoadSiteById(site.ID).Result.StartCameraID));
+
+            cut = await _Reopen(site);
+            _Refresh(cut);
+            _Option(cut, "Reset Start Camera");
+            cut.WaitForAssertion(() => Click(cut, "#navui_root_dialog", "Yes"));
+            cut.WaitForAssertion(() => Assert.Equal(-1, Config.LoadSiteById(site.ID).Result.StartCameraID));
+        }
+
+        [Fact]
+        public void A_multi_site_shows_the_cameras_of_all_its_sites()
+        {
+            var first = _Site();
+            var second = _Site(nvr: 1);
+            var multi = new ConnectionInformation { SiteName = "Both", Sites = new List<string> { first.ID, second.ID } };
+            Config.SaveSite(multi).Wait();
+
+            var cut = _Open(multi);
+            cut.WaitForAssertion(() => Assert.Equal(8, cut.FindAll("[draggable=true]").Count), TimeSpan.FromSeconds(8));
+            Assert.Equal(new[] { first.ID, second.ID }, _Tiles.Select(t => t.connection.ID).Distinct());
+            _Option(cut, "System Information");
+            cut.WaitForAssertion(() => Assert.Equal(new[] { first.SiteName, second.SiteName }, cut.FindAll("#siteconnectionselector input[readonly]").Select(i => i.GetAttribute("value"))));
+            Act(cut, () => cut.FindAll("#siteconnectionselector input[readonly]")[1].Click());
+            cut.WaitForAssertion(() => Assert.Equal(Server.Nvrs[1].SerialNumber, Field(cut, "Serial Number").GetAttribute("value")), TimeSpan.FromSeconds(5));
         }
     }
 }

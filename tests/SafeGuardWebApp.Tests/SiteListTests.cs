@@ -38,6 +38,7 @@ namespace SafeGuardWebApp.Tests
             Assert.Equal(6, cut.FindAll("button").Count(b => b.TextContent == "Connect"));
             Assert.Equal(6, cut.FindAll("button").Count(b => b.TextContent == "Edit"));
 
+            cut.WaitForAssertion(() => Assert.NotEmpty(JSInterop.Invocations["sgHelper.closeRootDialog"]));
             cut.Find("input[type=text]").Input("ha");
             Assert.Equal(new[] { "Alpha", "Charlie" }, cut.FindAll("#findresults input.form-control").Select(i => i.GetAttribute("placeholder")));
             cut.Find("input[type=text]").Input("zulu");
@@ -64,7 +65,6 @@ namespace SafeGuardWebApp.Tests
 
             var cut = RenderPage<SiteList>();
             var page = cut.FindComponent<SiteList>();
-            Tick(page, "_timer_cb");
             cut.WaitForAssertion(() =>
             {
                 Assert.Equal(new[] { "Invalid Login", "2 Connections, 1 Not Ok", "No Connection", "Version 10.240, Days : " + days },
