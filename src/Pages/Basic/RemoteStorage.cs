@@ -14,6 +14,7 @@ namespace SafeGuardWebApp
         public string Location { get; set; }
         private string _CACHE_SECTION = "remote_storage_cache_v1";
         private TimeSpan _CACHE_TIMEOUT = TimeSpan.FromMinutes(5);
+        private JsonSerializerOptions _json_options = new JsonSerializerOptions { IncludeFields = true };
 
         private ILogger _logger;
         private ISectionableCache _cache;
@@ -38,7 +39,7 @@ namespace SafeGuardWebApp
                     {
                         try
                         {
-                            ret = JsonSerializer.Deserialize<T>(storage.Data);
+                            ret = JsonSerializer.Deserialize<T>(storage.Data, _json_options);
                             if (ret == null)
                             {
                                 ret = defaultValue;
@@ -82,7 +83,7 @@ namespace SafeGuardWebApp
                 var json = string.Empty;
                 try
                 {
-                    json = JsonSerializer.Serialize(value);
+                    json = JsonSerializer.Serialize(value, _json_options);
                     success = true;
                 }
                 catch (Exception e)

@@ -28,6 +28,10 @@ namespace SafeGuardWebApp
 
         public void SetUserID(string userid, string username = "")
         {
+            if (userid != GetUserID())
+            {
+                _cache.Clear(_CACHE_KEY);
+            }
             _cache.Write(_APP_SETTING_KEY, SitedDataEnumeration.UserID.ToString(), userid, TimeSpan.FromDays(100));
             _cache.Write(_APP_SETTING_KEY, SitedDataEnumeration.Username.ToString(), username, TimeSpan.FromDays(100));
         }

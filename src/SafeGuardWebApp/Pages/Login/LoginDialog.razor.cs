@@ -511,7 +511,7 @@ namespace SafeGuardWebApp.Pages.Login
         }
         private async void dialog_buttonclick(string name)
         {
-            if (name == "Yes")
+            if (name == "Ok")
             {
                 if(await LoginManager.DeleteAsync(_GetUsernameFromUI()))
                 {
