@@ -50,6 +50,12 @@ namespace SafeGuardWebApp.Tests
             Assert.Equal("http://localhost/" + address, Navigation.Uri);
         }
 
+        /// <summary>Waits for a state that shows in no render.</summary>
+        protected static void AssertEventually(Func<bool> condition, int seconds = 5)
+        {
+            Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(seconds)));
+        }
+
         /// <summary>Renders a page inside the app's layout, as the router does.</summary>
         protected IRenderedComponent<MainLayout> RenderPage<TPage>(params (string Name, object Value)[] parameters) where TPage : IComponent
         {

@@ -197,8 +197,10 @@ namespace SafeGuardWebApp.Tests
             try
             {
                 Act(cut, () => cut.FindAll("#namecameras input.form-control")[2].Change("Back Door"));
+                int closed = JSInterop.Invocations["sgHelper.closeRootDialog"].Count;
                 Click(cut, "#namecameras .modal-footer", "Save");
-                cut.WaitForAssertion(() => Assert.Equal("Back Door", nvr.Cameras[1].Name), TimeSpan.FromSeconds(5));
+                AssertEventually(() => JSInterop.Invocations["sgHelper.closeRootDialog"].Count > closed);
+                Assert.Equal("Back Door", nvr.Cameras[1].Name);
                 DialogHidden("namecameras");
                 cut.WaitForAssertion(() => Assert.Equal("Back Door", _Names(cut)[1]), TimeSpan.FromSeconds(5));
             }
@@ -258,13 +260,13 @@ namespace SafeGuardWebApp.Tests
             Act(cut, () => cut.FindAll("[draggable=true]")[2].Click());
             _Option(cut, "Set As Start Camera");
             cut.WaitForAssertion(() => Click(cut, "#navui_root_dialog", "Yes"));
-            cut.WaitForAssertion(() => Assert.Equal(2, Config.LoadSiteById(site.ID).Result.StartCameraID));
+            AssertEventually(() => Config.LoadSiteById(site.ID).Result.StartCameraID == 2);
 
             cut = await _Reopen(site);
             _Refresh(cut);
             _Option(cut, "Reset Start Camera");
             cut.WaitForAssertion(() => Click(cut, "#navui_root_dialog", "Yes"));
-            cut.WaitForAssertion(() => Assert.Equal(-1, Config.LoadSiteById(site.ID).Result.StartCameraID));
+            AssertEventually(() => Config.LoadSiteById(site.ID).Result.StartCameraID == -1);
         }
 
         [Fact]

@@ -126,7 +126,7 @@ namespace SafeGuardWebApp.Tests
             var cut = _LoginPage();
             Assert.Equal(email, cut.Find("h4").TextContent);
             _Click(cut, "Logout");
-            cut.WaitForAssertion(() => Assert.Equal("", Config.GetUserID()));
+            AssertEventually(() => Config.GetUserID() == "");
             Assert.Equal("\"\"", JSInterop.Invocations["localStorage.setItem"].Last(i => (string)i.Arguments[0] == "stashed_userid").Arguments[1]);
         }
 
