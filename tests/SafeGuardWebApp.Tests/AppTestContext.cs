@@ -2,6 +2,7 @@ extern alias standin;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using NavigationUI;
@@ -18,11 +19,14 @@ namespace SafeGuardWebApp.Tests
     /// </summary>
     public abstract class AppTestContext : BunitContext
     {
-        protected AppTestContext(string cloudAddress = "http://127.0.0.1:9")
+        /// <param name="settings">What wwwroot/appsettings.json holds for the app.</param>
+        protected AppTestContext(Dictionary<string, string> settings = null)
         {
+            var configuration = new ConfigurationBuilder().AddInMemoryCollection(settings ?? new() { ["CloudAddress"] = "http://127.0.0.1:9" }).Build();
+            Services.AddSingleton<IConfiguration>(configuration);
             JSInterop.Mode = JSRuntimeMode.Loose;
             JSInterop.AddInvocationHandler(new LocalStorageHandler(JSInterop));
-            Program.AddServices(Services, "http://localhost/", cloudAddress);
+            Program.AddServices(Services, "http://localhost/", configuration["CloudAddress"]);
             typeof(Bunit.Rendering.BunitRenderer).GetField("<Dispatcher>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Renderer, _dispatcher);
         }
 
@@ -126,7 +130,11 @@ namespace SafeGuardWebApp.Tests
     /// </summary>
     public abstract class StandInTestContext : AppTestContext, IClassFixture<StandInFixture>
     {
-        protected StandInTestContext(StandInFixture fixture) : base(fixture.Server.CloudUrl)
+        protected StandInTestContext(StandInFixture fixture) : base(new()
+        {
+            ["CloudAddress"] = fixture.Server.CloudUrl,
+            ["CounterNVR:Host"] = "127.0.0.1", ["CounterNVR:Port"] = fixture.Server.Nvrs[0].Port.ToString(), ["CounterNVR:Username"] = "admin", ["CounterNVR:Password"] = "admin"
+        })
         {
             Server = fixture.Server;
             JSInterop.Setup<string>("sgHelper.encrypt", _ => true).SetResult(null);
