@@ -49,7 +49,7 @@ namespace SafeGuardWebApp.Shared
         /// Connect to the Requested Site
         /// </summary>
         /// <param name="search_mode">Devices in Search mode contain any devices that have records, but are not currently on line so they can be searched</param>
-        public async Task<(bool, List<int>)> Connect(BaseRemoteCalls.ConnectionInformation connection, Action connection_failed_cb=null, bool show_error_dialog=true, bool search_mode=false)
+        public async Task<(bool success, List<int> cameraids)> Connect(BaseRemoteCalls.ConnectionInformation connection, Action connection_failed_cb=null, bool show_error_dialog=true, bool search_mode=false)
         {
             _connection_failed_cb = connection_failed_cb;
             bool loggedin = false;
