@@ -1118,6 +1118,7 @@ namespace SafeGuardWebApp
 
                             if (success)
                             {
+                                cache?.Write(connection.GetKey() + ".legacynvrdevices", converted_devices, new TimeSpan(0, 5, 0));
                                 success = await Restart(connection, RestartOptions.Capture, null);
                             }
                         }

@@ -143,7 +143,7 @@ namespace SafeGuardWebApp.Shared
         }
         private int _AuthorityLevelFrom(string name)
         {
-            int level = (int)UserLevel.User;
+            int level = (int)UserLevel.Standard;
             if(Enum.TryParse(name, out UserLevel parsed))
             {
                 level = (int)parsed;
@@ -152,7 +152,7 @@ namespace SafeGuardWebApp.Shared
         }
         private int _OnChangeAuthorityLevelFrom(ChangeEventArgs e, string name)
         {
-            int level = (int)UserLevel.User;
+            int level = (int)UserLevel.Standard;
             if (Enum.TryParse(name, out UserLevel parsed))
             {
                 level = (int)parsed;
@@ -277,7 +277,7 @@ namespace SafeGuardWebApp.Shared
         {
             Dictionary<string, object> attribs = new Dictionary<string, object>();
 
-            if (_selected_user.AuthorityLevel == (int)UserLevel.SafeGuardAdmin)
+            if (_selected_user.AuthorityLevel == (int)UserLevel.Administrator)
             {
                 attribs.Add("disabled", "disabled");
             }
@@ -330,7 +330,7 @@ namespace SafeGuardWebApp.Shared
                 {
                     if (string.IsNullOrEmpty(_selected_user.Password) == false && _selected_user.Password == _password2)
                     {
-                        if (_selected_user.AuthorityLevel == (int)UserLevel.SafeGuardAdmin)
+                        if (_selected_user.AuthorityLevel == (int)UserLevel.Administrator)
                         {
                             _selected_user.Authorization = (int)UserAuthority.All;
                             _selected_user.CameraAccess = _selected_user.CameraAccess.Select(c => new KeyValuePair<int, bool>(c.Key, true)).ToList();

@@ -32,7 +32,13 @@ namespace SafeGuardWebApp.Shared
 
         public async Task BottomButtonClicked(string name)
         {
-            
+            if (name == "Exit")
+            {
+                if (ExitRequestCallback != null)
+                {
+                    ExitRequestCallback();
+                }
+            }
         }
 
         protected override void OnAfterRender(bool firstRender)

@@ -66,11 +66,13 @@ namespace SafeGuardWebApp
         #endregion
 
         private bool _show_only_displayed_cameras = true;
-        public void Start(BaseRemoteCalls.ConnectionInformation connection, RemoteCalls remotecalls, ISafeGuardConfiguration configuration, IByteArrayToImageSource image_from_bytes, ICacheStorage cache, SafeGuard.Core.Utilities.Logging.ILogger logger, bool show_only_displayed_cameras = true)
+        private bool _include_current_database = false;
+        public void Start(BaseRemoteCalls.ConnectionInformation connection, RemoteCalls remotecalls, ISafeGuardConfiguration configuration, IByteArrayToImageSource image_from_bytes, ICacheStorage cache, SafeGuard.Core.Utilities.Logging.ILogger logger, bool show_only_displayed_cameras = true, bool include_current_database = false)
         {
             if (connection != null)
             {
                 _show_only_displayed_cameras = show_only_displayed_cameras;
+                _include_current_database = include_current_database;
                 _connection = connection;
                 SGRemoteCalls = remotecalls;
                 SGConfig = configuration;
@@ -112,6 +114,7 @@ namespace SafeGuardWebApp
                 var cameraids = new List<int>();
 
                 cameraids = await SGRemoteCalls.GetAuthorizedDevices(_connection, _show_only_displayed_cameras ? SGConfig : null);
+                if (_include_current_database) cameraids = cameraids.Union(await SGRemoteCalls.GetAuthorizedDevicesFromDatabase(_connection, _show_only_displayed_cameras ? SGConfig : null)).ToList();
 
                 var cameranames = await SGRemoteCalls.GetCameraNames(_connection);
 

@@ -25,7 +25,7 @@ window.sgHelper = (function () {
     // Bootstrap ignores show()/hide() while a modal is still animating: run it once the animation ends.
     function whenSettled(id, m, action) {
         if (m._isTransitioning) {
-            byId(id).addEventListener(m._isShown ? "shown.bs.modal" : "hidden.bs.modal", () => action(m), { once: true });
+            byId(id).addEventListener(m._isShown ? "shown.bs.modal" : "hidden.bs.modal", () => whenSettled(id, m, action), { once: true });
         } else {
             action(m);
         }
