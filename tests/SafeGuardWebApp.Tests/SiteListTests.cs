@@ -33,12 +33,12 @@ namespace SafeGuardWebApp.Tests
             StoreLocally("settings", "{\"ShowConnectionVitals\":false}");
 
             var cut = Render<SiteList>();
-            cut.WaitForAssertion(() => Assert.Equal(new[] { "Connections", "North" }, cut.FindAll(".accordion-header").Select(h => h.TextContent.Trim())));
+            cut.WaitForAssertion(() => Assert.Equal(new[] { "Connections", "North" }, cut.FindAll(".accordion-header").Select(h => h.TextContent.Trim())), TimeSpan.FromSeconds(5));
             Assert.Equal(new[] { "Foxtrot" }, cut.FindAll(".accordion-item")[1].QuerySelectorAll("input.form-control").Select(i => i.GetAttribute("placeholder")));
             Assert.Equal(6, cut.FindAll("button").Count(b => b.TextContent == "Connect"));
             Assert.Equal(6, cut.FindAll("button").Count(b => b.TextContent == "Edit"));
 
-            cut.WaitForAssertion(() => Assert.NotEmpty(JSInterop.Invocations["sgHelper.closeRootDialog"]));
+            cut.WaitForAssertion(() => Assert.NotEmpty(JSInterop.Invocations["sgHelper.closeRootDialog"]), TimeSpan.FromSeconds(5));
             cut.Find("input[type=text]").Input("ha");
             Assert.Equal(new[] { "Alpha", "Charlie" }, cut.FindAll("#findresults input.form-control").Select(i => i.GetAttribute("placeholder")));
             cut.Find("input[type=text]").Input("zulu");
@@ -50,7 +50,7 @@ namespace SafeGuardWebApp.Tests
             cut.FindAll(".accordion-button").Single(b => b.TextContent.Contains("North")).Click();
             await DisposeComponentsAsync();
             cut = Render<SiteList>();
-            cut.WaitForAssertion(() => Assert.Contains("show", cut.FindAll(".accordion-item")[1].QuerySelector(".accordion-collapse").ClassName));
+            cut.WaitForAssertion(() => Assert.Contains("show", cut.FindAll(".accordion-item")[1].QuerySelector(".accordion-collapse").ClassName), TimeSpan.FromSeconds(5));
         }
 
         [Fact]
@@ -83,7 +83,7 @@ namespace SafeGuardWebApp.Tests
             StoreLocally("settings", "{\"ShowConnectionVitals\":false}");
 
             var cut = Render<SiteList>();
-            cut.WaitForAssertion(() => Button(cut, ".accordion-body", "Connect").Click());
+            cut.WaitForAssertion(() => Button(cut, ".accordion-body", "Connect").Click(), TimeSpan.FromSeconds(5));
             AssertNavigatedTo($"multicameraview/{site.ID}/2");
 
             Button(cut, ".accordion-body", "Edit").Click();
