@@ -45,5 +45,6 @@ public partial class Program
         services.AddSingleton<IByteArrayToImageSource, ByteArrayToImageSourceUsingBase64>();
         services.AddSingleton<CameraSourceManager>();
         services.AddSingleton<ConnectionManager>();
+        services.AddTransient<Player>();
     }
 }

@@ -1533,7 +1533,7 @@ namespace SafeGuardWebApp
             bookmark_params.duration_minutes = duration_minutes;
 
             var result = (await _BaseRemoteCalls.PostRPCEx<StartBookmarkParam, string>(connection, "BookmarksV2/StartMobileBookmarkDS", bookmark_params, System.Threading.CancellationToken.None, false));
-            bool authorized = result.Connected == false ? false : !_IsAuthenticationError(result != null ? result.Result : "");
+            bool authorized = result.Connected == false ? false : result.Authorized && !_IsAuthenticationError(result != null ? result.Result : "");
             return authorized;
         }
 

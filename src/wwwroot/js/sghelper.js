@@ -22,7 +22,8 @@ window.sgHelper = (function () {
         return bootstrap.Modal.getOrCreateInstance(el);
     }
 
-    // Bootstrap ignores show()/hide() while a modal is still animating: run it once the animation ends.
+    // Bootstrap ignores show()/hide() while a modal is still animating: run it once the animation ends
+    // (and after what was queued before it, which may start another animation).
     function whenSettled(id, m, action) {
         if (m._isTransitioning) {
             byId(id).addEventListener(m._isShown ? "shown.bs.modal" : "hidden.bs.modal", () => whenSettled(id, m, action), { once: true });
