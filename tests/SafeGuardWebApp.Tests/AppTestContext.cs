@@ -6,6 +6,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using NavigationUI;
+using static SafeGuardWebApp.BaseRemoteCalls;
 using SafeGuardWebApp.Shared;
 using standin::SafeGuardStandIn;
 
@@ -145,6 +146,14 @@ namespace SafeGuardWebApp.Tests
         }
 
         protected StandIn Server { get; }
+
+        /// <summary>Saves a site on a stand-in NVR (or another host and port) as the site list would.</summary>
+        protected ConnectionInformation SaveSite(string host = "127.0.0.1", int nvr = 0, string user = "admin", string password = "admin", int port = 0)
+        {
+            var site = new ConnectionInformation { SiteName = "Site " + Guid.NewGuid().ToString("N").Substring(0, 6), Host = host, Port = port == 0 ? Server.Nvrs[nvr].Port : port, Username = user, Password = password, CamerasPerRow = 2, ImageQuality = 3 };
+            Services.GetRequiredService<ISafeGuardConfiguration>().SaveSite(site).Wait();
+            return site;
+        }
 
         /// <summary>The browser's EncryptAsync: AES-GCM with the SHA-256 of the shared key text, base64(iv, cipher, tag).</summary>
         private static string Encrypt(string text)

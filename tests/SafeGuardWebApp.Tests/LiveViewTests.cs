@@ -17,13 +17,6 @@ namespace SafeGuardWebApp.Tests
 
         private ISafeGuardConfiguration Config => Services.GetRequiredService<ISafeGuardConfiguration>();
 
-        private ConnectionInformation _Site(string host = "127.0.0.1", int nvr = 0, string user = "admin", string password = "admin", int port = 0)
-        {
-            var site = new ConnectionInformation { SiteName = "Site " + Guid.NewGuid().ToString("N").Substring(0, 6), Host = host, Port = port == 0 ? Server.Nvrs[nvr].Port : port, Username = user, Password = password, CamerasPerRow = 2, ImageQuality = 3 };
-            Config.SaveSite(site).Wait();
-            return site;
-        }
-
         /// <summary>Opens the page again, as after a reload: the page's storage cache and bottom bar are gone.</summary>
         private async Task<IRenderedComponent<MainLayout>> _Reopen(ConnectionInformation site)
         {
@@ -75,7 +68,7 @@ namespace SafeGuardWebApp.Tests
             user.CameraAccess[1] = false;
             try
             {
-                var site = _Site(user: "user", password: "user");
+                var site = SaveSite(user: "user", password: "user");
                 var cut = _Open(site);
                 cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("[draggable=true]").Count), TimeSpan.FromSeconds(5));
                 Assert.Equal(site.SiteName, cut.Find("#navui_titlebar .navbar-brand").TextContent);
@@ -97,7 +90,7 @@ namespace SafeGuardWebApp.Tests
             user.CameraAccess.Keys.ToList().ForEach(k => user.CameraAccess[k] = false);
             try
             {
-                foreach (var (site, reason) in new[] { (_Site(password: "wrong"), "Not Authorized"), (_Site(port: 9), "Network Error"), (_Site(user: "user", password: "user"), "Not Authorized For Any Cameras.") })
+                foreach (var (site, reason) in new[] { (SaveSite(password: "wrong"), "Not Authorized"), (SaveSite(port: 9), "Network Error"), (SaveSite(user: "user", password: "user"), "Not Authorized For Any Cameras.") })
                 {
                     var cut = _Open(site, false);
                     cut.WaitForAssertion(() => Assert.Equal("Connection Failed" + site.SiteName + reason + "Ok", _RootDialog(cut)), TimeSpan.FromSeconds(8));
@@ -116,7 +109,7 @@ namespace SafeGuardWebApp.Tests
         public async Task A_serial_number_host_connects_through_the_device_monitor_or_else_the_gateway()
         {
             var nvr = Server.Nvrs[1];
-            var cut = _Open(_Site(host: nvr.SerialNumber, port: 1));
+            var cut = _Open(SaveSite(host: nvr.SerialNumber, port: 1));
             cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("[draggable=true]").Count), TimeSpan.FromSeconds(5));
 
             var device = Server.Cloud.Devices[nvr.SerialNumber];
@@ -124,7 +117,7 @@ namespace SafeGuardWebApp.Tests
             try
             {
                 await DisposeComponentsAsync();
-                var site = _Site(host: nvr.SerialNumber, port: 1);
+                var site = SaveSite(host: nvr.SerialNumber, port: 1);
                 cut = _Open(site);
                 cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("[draggable=true]").Count), TimeSpan.FromSeconds(15));
                 Assert.Equal(nvr.SerialNumber + "@gateway", site.Host);
@@ -139,7 +132,7 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public async Task A_click_toggles_single_view_and_a_drag_swaps_tiles_for_good()
         {
-            var site = _Site();
+            var site = SaveSite();
             var cut = _Open(site);
             cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("[draggable=true]").Count), TimeSpan.FromSeconds(5));
             Assert.Equal(new[] { "Camera 1", "Camera 2", "Camera 3", "Camera 4" }, _Refresh(cut));
@@ -161,7 +154,7 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public async Task Search_checks_the_user_right_and_opens_the_search_page_the_version_and_settings_choose()
         {
-            var site = _Site();
+            var site = SaveSite();
             var cut = _Open(site);
             cut.WaitForAssertion(() => Click(cut, "#navui_bottombar", "Search"), TimeSpan.FromSeconds(5));
             AssertNavigatedTo($"search/{site.ID}/{site.ID}");
@@ -175,7 +168,7 @@ namespace SafeGuardWebApp.Tests
             user.Authorization = 0;
             try
             {
-                cut = await _Reopen(_Site(user: "user", password: "user"));
+                cut = await _Reopen(SaveSite(user: "user", password: "user"));
                 cut.WaitForAssertion(() => Click(cut, "#navui_bottombar", "Search"), TimeSpan.FromSeconds(5));
                 cut.WaitForAssertion(() => Assert.Equal("No AccessUser Not AuthorizedOk", _RootDialog(cut)));
             }
@@ -189,7 +182,7 @@ namespace SafeGuardWebApp.Tests
         public void Name_cameras_saves_the_changed_names_to_the_NVR_and_the_tiles_show_them()
         {
             var nvr = Server.Nvrs[1];
-            var cut = _Open(_Site(nvr: 1));
+            var cut = _Open(SaveSite(nvr: 1));
             Assert.Equal("Camera 2", _Refresh(cut)[1]);
             _Option(cut, "Name Cameras");
             cut.WaitForAssertion(() => Assert.Equal("Camera 2", cut.FindAll("#namecameras input.form-control")[2].GetAttribute("value")), TimeSpan.FromSeconds(5));
@@ -213,7 +206,7 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public void Show_hide_cameras_needs_one_camera_and_keeps_the_choice_per_site()
         {
-            var site = _Site();
+            var site = SaveSite();
             var cut = _Open(site);
             _Refresh(cut);
             _Option(cut, "Show/Hide Cameras");
@@ -231,7 +224,7 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public async Task Change_view_is_kept_per_site_and_system_information_and_settings_open()
         {
-            var site = _Site();
+            var site = SaveSite();
             var cut = _Open(site);
             _Refresh(cut);
             _Option(cut, "Change View");
@@ -254,7 +247,7 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public async Task A_start_camera_is_set_in_single_view_and_reset_in_the_grid()
         {
-            var site = _Site();
+            var site = SaveSite();
             var cut = _Open(site);
             _Refresh(cut);
             Act(cut, () => cut.FindAll("[draggable=true]")[2].Click());
@@ -272,8 +265,8 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public void A_multi_site_shows_the_cameras_of_all_its_sites()
         {
-            var first = _Site();
-            var second = _Site(nvr: 1);
+            var first = SaveSite();
+            var second = SaveSite(nvr: 1);
             var multi = new ConnectionInformation { SiteName = "Both", Sites = new List<string> { first.ID, second.ID } };
             Config.SaveSite(multi).Wait();
 

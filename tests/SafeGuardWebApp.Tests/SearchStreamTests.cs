@@ -12,13 +12,6 @@ namespace SafeGuardWebApp.Tests
             JSInterop.Setup<bool>("sgHelper.isElementVisible", _ => true).SetResult(true);
         }
 
-        private ConnectionInformation _Site()
-        {
-            var site = new ConnectionInformation { SiteName = "Office", Host = "127.0.0.1", Port = Server.Nvrs[0].Port, Username = "admin", Password = "admin" };
-            Services.GetRequiredService<ISafeGuardConfiguration>().SaveSite(site).Wait();
-            return site;
-        }
-
         private IRenderedComponent<MainLayout> _Open(ConnectionInformation site, string camera)
         {
             return RenderPage<SearchStream>(("SiteID", site.ID), ("CallerSiteID", site.ID), ("CameraID", camera));
@@ -31,7 +24,7 @@ namespace SafeGuardWebApp.Tests
         {
             var camera = Server.Nvrs[0].Cameras[1];
             var first = camera.Recordings.Where(r => r.End > DateTime.Today).Min(r => r.Start < DateTime.Today ? DateTime.Today : r.Start);
-            var cut = _Open(_Site(), "1");
+            var cut = _Open(SaveSite(), "1");
             cut.WaitForAssertion(() => Assert.Contains($"cam1_{first:yyyyMMdd_HHmm}", _Playing(cut)), TimeSpan.FromSeconds(8));
             Assert.Contains("Camera 2", cut.Markup);
             Assert.Contains($"{first:HH}:00", cut.Find("#HourChart").TextContent);
@@ -43,7 +36,7 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public void A_camera_the_user_may_not_see_gives_an_error_and_goes_back()
         {
-            var site = _Site();
+            var site = SaveSite();
             var cut = _Open(site, "7");
             cut.WaitForAssertion(() => Assert.Equal("ErrorCamera Authorization FailureOk", cut.Find("#navui_root_dialog .modal-content").TextContent), TimeSpan.FromSeconds(8));
             AssertNavigatedTo($"multicameraview/{site.ID}");
@@ -53,7 +46,7 @@ namespace SafeGuardWebApp.Tests
         public void Play_stop_and_speed_act_on_the_video_and_the_time_label_follows_it()
         {
             JSInterop.Setup<double>("sgHelper.getVideoCurrentTime", _ => true).SetResult(12);
-            var cut = _Open(_Site(), "0");
+            var cut = _Open(SaveSite(), "0");
             cut.WaitForAssertion(() => Assert.NotNull(_Playing(cut)), TimeSpan.FromSeconds(8));
             var video = cut.FindAll("video").First(v => !string.IsNullOrEmpty(v.GetAttribute("src")));
             string id = video.Id;
@@ -74,7 +67,7 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public void A_picked_minute_loads_its_MP4_and_Options_lead_to_the_live_view_and_the_sites()
         {
-            var site = _Site();
+            var site = SaveSite();
             var cut = _Open(site, "0");
             cut.WaitForAssertion(() => Assert.NotNull(_Playing(cut)), TimeSpan.FromSeconds(8));
             var minute = cut.FindAll("#MinuteChart [id^=tblock]")[5];

@@ -30,17 +30,10 @@ namespace SafeGuardWebApp.Tests
                 }
             }
             Server.Cloud.Clips.Clear();
-            _site = _Site("admin");
+            _site = SaveSite();
         }
 
         private ISafeGuardConfiguration Config => Services.GetRequiredService<ISafeGuardConfiguration>();
-
-        private ConnectionInformation _Site(string user)
-        {
-            var site = new ConnectionInformation { SiteName = "Site " + Guid.NewGuid().ToString("N")[..6], Host = "127.0.0.1", Port = Server.Nvrs[0].Port, Username = user, Password = user };
-            Config.SaveSite(site).Wait();
-            return site;
-        }
 
         /// <summary>Opens the page as the live view does and waits for the first frame (at that time).</summary>
         private Page _Open(DateTime? first, string camera = null, ConnectionInformation site = null)
@@ -96,7 +89,7 @@ namespace SafeGuardWebApp.Tests
             User.CameraAccess[3] = false;
             try
             {
-                var site = _Site("user");
+                var site = SaveSite(user: "user", password: "user");
                 cut = _Open(null, "3", site);
                 cut.WaitForAssertion(() => Assert.Equal("ErrorCamera Authorization FailureOk", _RootDialog(cut)), TimeSpan.FromSeconds(10));
                 AssertNavigatedTo($"multicameraview/{site.ID}");
@@ -245,7 +238,7 @@ namespace SafeGuardWebApp.Tests
             User.Authorization = 1;
             try
             {
-                cut = _Open(Today.AddMinutes(320), site: _Site("user"));
+                cut = _Open(Today.AddMinutes(320), site: SaveSite(user: "user", password: "user"));
                 _Option(cut, "Create A Clip");
                 Click(cut, "#clipcreator .modal-footer", "Create Clip");
                 cut.WaitForAssertion(() => Assert.Equal("Video ClipClip creation failed to startOk", _RootDialog(cut)), TimeSpan.FromSeconds(5));

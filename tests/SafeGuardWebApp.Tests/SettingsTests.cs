@@ -12,13 +12,6 @@ namespace SafeGuardWebApp.Tests
         {
         }
 
-        private ConnectionInformation _Site(int nvr = 0)
-        {
-            var site = new ConnectionInformation { SiteName = "Site " + Guid.NewGuid().ToString("N").Substring(0, 6), Host = "127.0.0.1", Port = Server.Nvrs[nvr].Port, Username = "admin", Password = "admin", CamerasPerRow = 2, ImageQuality = 3 };
-            Services.GetRequiredService<ISafeGuardConfiguration>().SaveSite(site).Wait();
-            return site;
-        }
-
         /// <summary>Opens /settings/{site}, waits for the connection, picks the setting and waits for its bottom bar.</summary>
         private IRenderedComponent<MainLayout> _Open(ConnectionInformation site, string setting, string buttons = "SaveExitDelete")
         {
@@ -44,7 +37,7 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public void Settings_shows_the_site_and_its_settings_and_Quick_Camera_Setup_exits_to_live_view()
         {
-            var site = _Site();
+            var site = SaveSite();
             var cut = _Open(site, "Quick Camera Setup", "SaveExit");
             Assert.Equal(new[] { "User Manager", "Quick Camera Setup", "Restart Option", "Camera Management" }, cut.FindAll("a.dropdown-item").Select(a => a.TextContent));
             cut.WaitForAssertion(() => Assert.Equal("QuickCameraSetup", cut.Find("article h3").TextContent));
@@ -59,7 +52,7 @@ namespace SafeGuardWebApp.Tests
         public void User_Manager_adds_a_user_after_checking_name_and_passwords_and_deletes_it_when_confirmed()
         {
             var nvr = Server.Nvrs[0];
-            var cut = _Open(_Site(), "User Manager");
+            var cut = _Open(SaveSite(), "User Manager");
             cut.WaitForAssertion(() => Assert.Equal(new[] { "ADD NEW USER", "admin", "user" }, cut.FindAll("article ul.dropdown-menu")[1].Children.Select(li => li.TextContent)), TimeSpan.FromSeconds(5));
             try
             {
@@ -105,7 +98,7 @@ namespace SafeGuardWebApp.Tests
         {
             var nvr = Server.Nvrs[0];
             var (admin, user) = (nvr.Users.Single(u => u.Username == "admin"), nvr.Users.Single(u => u.Username == "user"));
-            var site = _Site();
+            var site = SaveSite();
             var cut = _Open(site, "User Manager");
             try
             {
@@ -139,7 +132,7 @@ namespace SafeGuardWebApp.Tests
         {
             var nvr = Server.Nvrs[1];
             var (devices, names) = (nvr.CaptureDevices.ToList(), nvr.Cameras.Select(c => c.Name).ToList());
-            var cut = _Open(_Site(1), "Camera Management");
+            var cut = _Open(SaveSite(nvr: 1), "Camera Management");
             try
             {
                 cut.WaitForAssertion(() => Assert.Equal(new[] { "Add New Camera", "Camera 1", "Camera 2", "Camera 3", "Camera 4" }, cut.FindAll("#cameraselector .card-title").Select(t => t.TextContent)), TimeSpan.FromSeconds(8));
@@ -182,7 +175,7 @@ namespace SafeGuardWebApp.Tests
         public void Camera_Management_asks_before_leaving_unsaved_changes_cannot_add_when_all_slots_are_taken_and_exits()
         {
             var nvr = Server.Nvrs[1];
-            var site = _Site(1);
+            var site = SaveSite(nvr: 1);
             nvr.MaximumSupportedCameras = 4;
             try
             {
