@@ -320,7 +320,7 @@ namespace SafeGuardStandIn
             lock (this)
             {
                 var camera = Cameras.FirstOrDefault(c => c.ID == int.Parse(match.Groups[1].Value));
-                if (camera == null || !_IsRecordedMinute(camera, minute))
+                if (camera == null || !IsRecordedMinute(camera, minute))
                 {
                     return Results.NotFound("No recording " + file);
                 }
@@ -349,7 +349,8 @@ namespace SafeGuardStandIn
             return "Bookmark started: " + Cloud.AddClip(SerialNumber, camera.ID, camera.Name, start, minutes);
         }
 
-        private static bool _IsRecordedMinute(NvrCamera camera, DateTime minute)
+        /// <summary>The whole minute is recorded: it has an MP4 file</summary>
+        public static bool IsRecordedMinute(NvrCamera camera, DateTime minute)
         {
             return camera.Recordings.Any(r => r.Start <= minute && r.End >= minute.AddSeconds(FILE_SECONDS));
         }

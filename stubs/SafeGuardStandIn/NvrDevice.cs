@@ -89,15 +89,13 @@ namespace SafeGuardStandIn
             Users.Add(new NvrUser { Username = "admin", Password = "admin", AuthorityLevel = 0, Authorization = 127, DefaultUser = true });
             Users.Add(new NvrUser { Username = "user", Password = "user", AuthorityLevel = 1, Authorization = 1 | 8 | 64 });
 
-            DateTime today = DateTime.Today;
+            DateTime now = DateTime.Now, minute = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerMinute));
             for (int id = 0; id < 4; id++)
             {
                 var camera = new NvrCamera { ID = id, Name = $"Camera {id + 1}" };
-                for (int day = 9; day >= 0; day--)                  // the last 10 days, two spans a day, shifted per camera
+                for (DateTime end = minute; end > now.AddDays(-10); end = end.AddHours(-5 - id))   // the last 10 days up to now: spans of 4 hours from whole minutes, gaps of 1 (Camera 1) to 4 hours (Camera 4)
                 {
-                    DateTime start = today.AddDays(-day).AddHours(7 + id);
-                    _AddRecording(camera, start, start.AddHours(4));
-                    _AddRecording(camera, start.AddHours(5), start.AddHours(9).AddMinutes(30));
+                    camera.Recordings.Insert(0, new NvrRecording(end.AddHours(-4), end == minute ? now : end));
                 }
                 Cameras.Add(camera);
                 foreach (var user in Users)
@@ -226,14 +224,6 @@ namespace SafeGuardStandIn
                 days[i] = cameras.Any(c => c.HasRecording(day, day.AddDays(1)));
             }
             return days;
-        }
-
-        private static void _AddRecording(NvrCamera camera, DateTime start, DateTime end)
-        {
-            if (start < DateTime.Now)
-            {
-                camera.Recordings.Add(new NvrRecording(start, end < DateTime.Now ? end : DateTime.Now));
-            }
         }
     }
 }

@@ -1,6 +1,8 @@
+extern alias standin;
 using Microsoft.Extensions.DependencyInjection;
 using SafeGuardWebApp.Pages;
 using SafeGuardWebApp.Shared;
+using standin::SafeGuardStandIn;
 using static SafeGuardWebApp.BaseRemoteCalls;
 
 namespace SafeGuardWebApp.Tests
@@ -19,11 +21,18 @@ namespace SafeGuardWebApp.Tests
 
         private static string _Playing(IRenderedComponent<MainLayout> cut) => cut.FindAll("video").Select(v => v.GetAttribute("src")).FirstOrDefault(s => !string.IsNullOrEmpty(s));
 
+        /// <summary>The first whole minute the camera recorded today: the MP4 the page opens on.</summary>
+        private static DateTime _FirstMinuteToday(NvrCamera camera)
+        {
+            var start = camera.Recordings.Where(r => r.End > DateTime.Today).Min(r => r.Start < DateTime.Today ? DateTime.Today : r.Start).AddTicks(TimeSpan.TicksPerMinute - 1);
+            return start.AddTicks(-(start.Ticks % TimeSpan.TicksPerMinute));
+        }
+
         [Fact]
         public async Task Opens_on_the_camera_passed_in_with_its_hours_and_the_MP4_of_the_first_recorded_minute()
         {
             var camera = Server.Nvrs[0].Cameras[1];
-            var first = camera.Recordings.Where(r => r.End > DateTime.Today).Min(r => r.Start < DateTime.Today ? DateTime.Today : r.Start);
+            var first = _FirstMinuteToday(camera);
             var cut = _Open(SaveSite(), "1");
             cut.WaitForAssertion(() => Assert.Contains($"cam1_{first:yyyyMMdd_HHmm}", _Playing(cut)), TimeSpan.FromSeconds(8));
             Assert.Contains("Camera 2", cut.Markup);
@@ -59,7 +68,7 @@ namespace SafeGuardWebApp.Tests
             Act(cut, () => cut.Find("#speedsliderid").MouseUp());
             Assert.Equal(new object[] { id, 2.0 }, JSInterop.Invocations["sgHelper.setVideoPlaybackRate"].Last().Arguments);
 
-            var start = DateTime.ParseExact(Server.Nvrs[0].Cameras[0].Recordings.First(r => r.End > DateTime.Today).Start.ToString("yyyy MM dd HH:mm") + ":00.000", "yyyy MM dd HH:mm:ss.fff", null);
+            var start = _FirstMinuteToday(Server.Nvrs[0].Cameras[0]);
             Act(cut, () => cut.Find("#" + id).TriggerEvent("ontimeupdate", EventArgs.Empty));
             cut.WaitForAssertion(() => Assert.Contains(start.AddSeconds(12).ToString("yyyy MM dd HH:mm:ss"), cut.Markup));
         }
@@ -70,9 +79,11 @@ namespace SafeGuardWebApp.Tests
             var site = SaveSite();
             var cut = _Open(site, "0");
             cut.WaitForAssertion(() => Assert.NotNull(_Playing(cut)), TimeSpan.FromSeconds(8));
-            var minute = cut.FindAll("#MinuteChart [id^=tblock]")[5];
-            Act(cut, () => cut.Find("#MinuteChart #" + minute.Id).MouseDown());
-            cut.WaitForAssertion(() => Assert.Contains($"{int.Parse(minute.TextContent):D2}.mp4", _Playing(cut)), TimeSpan.FromSeconds(5));
+            var hour = _FirstMinuteToday(Server.Nvrs[0].Cameras[0]);
+            hour = hour.AddMinutes(-hour.Minute);
+            int minute = cut.FindAll("#MinuteChart [id^=tblock]").Select(b => int.Parse(b.TextContent)).Last(m => NvrDevice.IsRecordedMinute(Server.Nvrs[0].Cameras[0], hour.AddMinutes(m)));
+            Act(cut, () => cut.Find("#MinuteChart #tblock" + minute).MouseDown());
+            cut.WaitForAssertion(() => Assert.Contains($"{minute:D2}.mp4", _Playing(cut)), TimeSpan.FromSeconds(5));
 
             Click(cut, "#searchoptionsmenu", "Live View");
             AssertNavigatedTo($"multicameraview/{site.ID}");

@@ -61,7 +61,8 @@ namespace SafeGuardWebApp.Tests
             var gone = Site("Gone", port: 9);
             await Config.SaveSites(new List<ConnectionInformation> { good, bad_login, gone, Site("Both", 0, "admin", good, bad_login) });
             var nvr = Server.Nvrs[0];
-            int days = nvr.Cameras.SelectMany(c => c.Recordings).Select(r => r.Start.Date).Where(d => d.Year == DateTime.Today.Year && d.Month == DateTime.Today.Month).Distinct().Count();
+            var month = DateTime.Today.AddDays(1 - DateTime.Today.Day);
+            int days = Enumerable.Range(0, DateTime.DaysInMonth(month.Year, month.Month)).Count(d => nvr.Cameras.Any(c => c.HasRecording(month.AddDays(d), month.AddDays(d + 1))));
 
             var cut = RenderPage<SiteList>();
             var page = cut.FindComponent<SiteList>();
