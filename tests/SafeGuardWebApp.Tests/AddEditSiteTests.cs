@@ -74,6 +74,17 @@ namespace SafeGuardWebApp.Tests
         }
 
         [Fact]
+        public async Task Cancel_leaves_the_saved_site_as_it_was()
+        {
+            var site = await _SaveSite("Office");
+            var cut = RenderPage<AddEditSite>(("SiteID", site.ID));
+            cut.WaitForAssertion(() => _Fill(cut, ("Site Name", "Changed")));
+            Button(cut, "#navui_bottombar", "Cancel").Click();
+            AssertNavigatedTo("sitelist");
+            Assert.Equal("Office", (await Config.LoadSites()).Single().SiteName);
+        }
+
+        [Fact]
         public async Task Copy_saves_the_site_under_a_new_name_that_is_not_in_use()
         {
             var site = await _SaveSite("Office");
@@ -115,6 +126,19 @@ namespace SafeGuardWebApp.Tests
             AssertNavigatedTo("sitelist");
             var sites = await Config.LoadSites();
             Assert.Equal(sites.Where(s => s.SiteName != "Both").Select(s => s.ID).OrderBy(i => i), sites.Single(s => s.SiteName == "Both").Sites.OrderBy(i => i));
+        }
+
+        [Fact]
+        public async Task A_multi_site_saved_as_single_is_a_single_site()
+        {
+            var multi = new ConnectionInformation { SiteName = "Both", Sites = new List<string> { (await _SaveSite("Office")).ID, (await _SaveSite("Depot")).ID } };
+            await Config.SaveSite(multi);
+            var cut = RenderPage<AddEditSite>(("SiteID", multi.ID));
+            cut.WaitForAssertion(() => cut.FindAll("article input[type=checkbox]")[0].Change(true));
+            _Fill(cut, ("Host", "127.0.0.1"), ("Port", "1001"), ("Username", "admin"), ("Password", "admin"));
+            Button(cut, "#navui_bottombar", "Save").Click();
+            AssertNavigatedTo("sitelist");
+            Assert.Empty((await Config.LoadSiteById(multi.ID)).Sites);
         }
 
         [Fact]

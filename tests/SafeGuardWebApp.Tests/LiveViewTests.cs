@@ -204,11 +204,23 @@ namespace SafeGuardWebApp.Tests
         }
 
         [Fact]
-        public void Show_hide_cameras_needs_one_camera_and_keeps_the_choice_per_site()
+        public void Name_cameras_refused_for_the_user_goes_on_with_the_live_images()
+        {
+            var cut = _Open(SaveSite(user: "user", password: "user"));
+            _Refresh(cut);
+            _Option(cut, "Name Cameras");
+            cut.WaitForAssertion(() => Assert.Equal("No AccessUser Not AuthorizedOk", _RootDialog(cut)), TimeSpan.FromSeconds(5));
+            _Refresh(cut);
+        }
+
+        [Fact]
+        public async Task Show_hide_cameras_needs_one_camera_and_keeps_the_choice_per_site()
         {
             var site = SaveSite();
             var cut = _Open(site);
             _Refresh(cut);
+            Act(cut, () => cut.FindAll("[draggable=true]")[0].DragStart());
+            Act(cut, () => cut.FindAll("[draggable=true]")[1].Drop());
             _Option(cut, "Show/Hide Cameras");
             cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll("#multicameraselector input[type=checkbox][checked]").Count), TimeSpan.FromSeconds(5));
             Click(cut, "#multicameraselector .modal-footer", "Clear All");
@@ -219,6 +231,8 @@ namespace SafeGuardWebApp.Tests
             Click(cut, "#multicameraselector .modal-footer", "Save");
             cut.WaitForAssertion(() => Assert.Equal(new[] { 3 }, _Tiles.Select(t => t.CameraID)));
             Assert.Equal(new[] { 3 }, Config.GetSiteData<List<int>>(site.ID, SitedDataEnumeration.DisplayCameras).Result);
+            cut = await _Reopen(site);
+            cut.WaitForAssertion(() => Assert.Equal(new[] { 3 }, _Tiles.Select(t => t.CameraID)), TimeSpan.FromSeconds(5));
         }
 
         [Fact]
@@ -263,7 +277,7 @@ namespace SafeGuardWebApp.Tests
         }
 
         [Fact]
-        public void A_multi_site_shows_the_cameras_of_all_its_sites()
+        public async Task A_multi_site_shows_the_cameras_of_all_its_sites_also_after_a_drag()
         {
             var first = SaveSite();
             var second = SaveSite(nvr: 1);
@@ -277,6 +291,11 @@ namespace SafeGuardWebApp.Tests
             cut.WaitForAssertion(() => Assert.Equal(new[] { first.SiteName, second.SiteName }, cut.FindAll("#siteconnectionselector input[readonly]").Select(i => i.GetAttribute("value"))));
             Act(cut, () => cut.FindAll("#siteconnectionselector input[readonly]")[1].Click());
             cut.WaitForAssertion(() => Assert.Equal(Server.Nvrs[1].SerialNumber, Field(cut, "Serial Number").GetAttribute("value")), TimeSpan.FromSeconds(5));
+
+            Act(cut, () => cut.FindAll("[draggable=true]")[0].DragStart());
+            Act(cut, () => cut.FindAll("[draggable=true]")[5].Drop());
+            cut = await _Reopen(multi);
+            cut.WaitForAssertion(() => Assert.Equal(8, _Tiles.Count), TimeSpan.FromSeconds(8));
         }
     }
 }

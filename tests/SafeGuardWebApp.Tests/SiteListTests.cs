@@ -60,6 +60,7 @@ namespace SafeGuardWebApp.Tests
             var bad_login = Site("Bad Login", password: "wrong");
             var gone = Site("Gone", port: 9);
             await Config.SaveSites(new List<ConnectionInformation> { good, bad_login, gone, Site("Both", 0, "admin", good, bad_login) });
+            StoreLocally("", "{\"deleted\":{\"ConnectionID\":\"deleted\",\"Connectable\":true}}");
             var nvr = Server.Nvrs[0];
             var month = DateTime.Today.AddDays(1 - DateTime.Today.Day);
             int days = Enumerable.Range(0, DateTime.DaysInMonth(month.Year, month.Month)).Count(d => nvr.Cameras.Any(c => c.HasRecording(month.AddDays(d), month.AddDays(d + 1))));

@@ -300,7 +300,7 @@ namespace SafeGuardWebApp.Pages
                     {
                         var cached = await LocalStorage.Read <Dictionary<string, VitalsResponse>>(SGConfig.GetUserID(), new Dictionary<string, VitalsResponse>());
                         if (cached != null)
-                            _vitals = cached;
+                            _vitals = cached.Where(v => sites.Any(s => s.ID == v.Key)).ToDictionary(v => v.Key, v => v.Value);
                     }
 
                     await _GetGroups(_connections);

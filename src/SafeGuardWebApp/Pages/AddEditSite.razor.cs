@@ -327,7 +327,7 @@ namespace SafeGuardWebApp.Pages
                     var connection = await SGConfig.LoadSiteById(SiteID);
                     if (connection != null)
                     {
-                        _connection = connection;
+                        _connection = System.Text.Json.JsonSerializer.Deserialize<ConnectionInformation>(System.Text.Json.JsonSerializer.Serialize(connection))!;
 
                         _image_quality = _connection.ImageQuality.ToString();
                         _image_quality_singleview = _connection.ImageQualitySingleView.ToString();
@@ -395,6 +395,7 @@ namespace SafeGuardWebApp.Pages
                 var message = "Invalid Entry";
                 if (_connection_type_single == true)
                 {
+                    _connection.Sites.Clear();
                     continute_save =
                         string.IsNullOrEmpty(_connection.SiteName) == true ||
                         string.IsNullOrEmpty(_connection.Host) == true ||

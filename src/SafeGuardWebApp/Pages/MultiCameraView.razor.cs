@@ -577,8 +577,8 @@ namespace SafeGuardWebApp.Pages
             {
                 foreach (var connection in _GetConnections())
                 {
-                    var existing = CManager.Sources.Select(s => (s.connection.GetKey(), s.CameraID)).ToList();
-                    var stored = positions.Where(p => p.Item1 == existing[0].Item1).ToList();
+                    var existing = CManager.Sources.Where(s => s.connection.GetKey() == connection.GetKey()).Select(s => (s.connection.GetKey(), s.CameraID)).ToList();
+                    var stored = positions.Where(p => p.Item1 == connection.GetKey()).ToList();
 
                     if (stored.Count == 0)
                     {
@@ -596,7 +596,7 @@ namespace SafeGuardWebApp.Pages
                     }
                 }
 
-                CManager.SetPositions(positions);
+                CManager.SetPositions(positions.Where(p => CManager.Sources.Any(s => s.connection.GetKey() == p.Item1 && s.CameraID == p.Item2)).ToList());
             }
         }
 
@@ -938,6 +938,10 @@ namespace SafeGuardWebApp.Pages
                     if (await _IsUserAuthorizedDialog(c, BaseRemoteCalls.UserAuthority.SetupCameras))
                     {
                         await _name_cameras.Show(c, _OnDialogCloseCB);
+                    }
+                    else
+                    {
+                        _PauseLiveImages(false);
                     }
                 });
             }
