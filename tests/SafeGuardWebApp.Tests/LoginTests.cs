@@ -186,7 +186,7 @@ namespace SafeGuardWebApp.Tests
         public async Task Delete_Account_asks_for_the_password_and_deletes_the_account_on_OK()
         {
             string email = _Account();
-            _Login(email, "secret1");
+            _Login(email, "secret1", remember: true);
             AssertNavigatedTo("sitelist");
             await DisposeComponentsAsync();
 
@@ -201,6 +201,7 @@ namespace SafeGuardWebApp.Tests
             cut.WaitForAssertion(() => Assert.Equal("Account Deleted", _Placeholder(cut, "Alert")));
             Assert.False(Server.Cloud.Accounts.ContainsKey(email));
             Assert.Equal("", Config.GetUserID());
+            Assert.Equal("\"\"", JSInterop.Invocations["localStorage.setItem"].Last(i => (string)i.Arguments[0] == "stashed_userid").Arguments[1]);
         }
 
         [Fact]

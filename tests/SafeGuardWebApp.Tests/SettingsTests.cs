@@ -189,6 +189,8 @@ namespace SafeGuardWebApp.Tests
                 _Choose(cut, "Camera 4");
                 _Answer(cut, "Continue ?Camera 1(Select No, to save first)YesNo", "Yes");
                 cut.WaitForAssertion(() => Assert.Equal("Camera 4", Field(cut, "Camera Name").GetAttribute("value")));
+                _Choose(cut, "Camera 1");
+                cut.WaitForAssertion(() => Assert.Equal("Camera 1", Field(cut, "Camera Name").GetAttribute("value")));
 
                 _Choose(cut, "Add New Camera");
                 cut.WaitForAssertion(() => Assert.Equal("New Camera", Field(cut, "Camera Name").GetAttribute("value")));
@@ -203,6 +205,37 @@ namespace SafeGuardWebApp.Tests
             finally
             {
                 nvr.MaximumSupportedCameras = 8;
+            }
+        }
+
+        [Fact]
+        public void Camera_Management_adds_each_new_camera_from_its_own_defaults_on_a_free_number()
+        {
+            var nvr = Server.Nvrs[1];
+            var devices = nvr.CaptureDevices.ToList();
+            var cut = _Open(SaveSite(nvr: 1), "Camera Management");
+            try
+            {
+                _Choose(cut, "Camera 2", false);
+                cut.WaitForAssertion(() => Assert.Equal("Camera 2", Field(cut, "Camera Name").GetAttribute("value")), TimeSpan.FromSeconds(8));
+                foreach (var name in new[] { "Side Gate", "Garden" })
+                {
+                    _Choose(cut, "Add New Camera");
+                    cut.WaitForAssertion(() => Assert.Equal(("New Camera", "5", "SaveOnMotion", "1", "10"), (Field(cut, "Camera Name").GetAttribute("value"), Field(cut, "Maximum FPS").GetAttribute("value"),
+                        Field(cut, "Recording Option").GetAttribute("value"), Field(cut, "Pre-Record Seconds").GetAttribute("value"), Field(cut, "Post-Record Seconds").GetAttribute("value"))));
+                    Act(cut, () => Field(cut, "Camera Name").Change(name));
+                    Act(cut, () => Field(cut, "Stream URL").Change("rtsp://10.0.0.5/live"));
+                    Click(cut, "#navui_bottombar", "Save");
+                    _Answer(cut, "SaveSuccessfulOk");
+                    Assert.Equal(name, cut.FindAll(".card").First(c => c.TextContent.Contains("Tap to change")).QuerySelector(".card-title").TextContent);
+                }
+                Assert.Equal(new[] { "Camera 1", "Camera 2", "Camera 3", "Camera 4", "Side Gate", "Garden" }, nvr.CaptureDevices.Select(d => d.DeviceName));
+            }
+            finally
+            {
+                nvr.CaptureDevices.Clear();
+                nvr.CaptureDevices.AddRange(devices);
+                nvr.Cameras.RemoveAll(c => c.ID >= devices.Count);
             }
         }
 

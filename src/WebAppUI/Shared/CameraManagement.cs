@@ -170,6 +170,12 @@ namespace SafeGuardWebApp.Shared
                     {
                         message = "Cannot Add New Device";
                     }
+                    if (success)
+                    {
+                        await _RefreshDevices();
+                        _pending_camera.CameraID = _capture_device.ID;
+                        _pending_camera.CameraName = _capture_device.Name;
+                    }
                     _EndSetSelectedDevice(_capture_device.ID);
                     await Dialogs.CloseActionPending();
                 }
@@ -392,7 +398,7 @@ namespace SafeGuardWebApp.Shared
             {
                 if (_devices.FirstOrDefault((d) => d.ID == id) != null)
                 {
-                    _capture_device = _devices.FirstOrDefault((d) => d.ID == id);
+                    _capture_device = JsonConvert.DeserializeObject<PWACaptureDevice>(JsonConvert.SerializeObject(_devices.FirstOrDefault((d) => d.ID == id)));
                     _capture_type = _capture_device.CaptureType.ToString();
                     _recording_type = _capture_device.RecordingOption.ToString();
                     _prerecord_seconds = _capture_device.PreRecordSeconds.ToString();
@@ -437,6 +443,11 @@ namespace SafeGuardWebApp.Shared
                 _capture_device.PreRecordSeconds = 1.0;
                 _capture_device.RecordingOption = ImageSaveType.SaveOnMotion;
                 _capture_device.RecordResolution = string.Empty;
+                _capture_type = _capture_device.CaptureType.ToString();
+                _recording_type = _capture_device.RecordingOption.ToString();
+                _prerecord_seconds = _capture_device.PreRecordSeconds.ToString();
+                _postrecord_seconds = _capture_device.PostRecordSeconds.ToString();
+                _fps = _capture_device.FPS.ToString();
 
                 _current_device_state_json = JsonConvert.SerializeObject(_capture_device);
                 _capture_device.DecodeResolution = TEXT_USECAMERASETTINGS;

@@ -32,6 +32,12 @@ window.sgHelper = (function () {
         }
     }
 
+    // A menu item closes its menu also while the menu is still fading in (Bootstrap ignores that dismiss).
+    document.addEventListener("click", (e) => {
+        const menu = e.target.closest?.(".list-group-item[data-bs-dismiss=modal]")?.closest(".modal");
+        if (menu) window.sgHelper.closeDialog(menu.id);
+    });
+
     function intersect(a, b) {
         return {
             left: Math.max(a.left, b.left), top: Math.max(a.top, b.top),

@@ -515,6 +515,7 @@ namespace SafeGuardWebApp.Pages.Login
             {
                 if(await LoginManager.DeleteAsync(_GetUsernameFromUI()))
                 {
+                    await SGConfig.StashUserID(string.Empty, string.Empty);
                     SGConfig.SetUserID(string.Empty, string.Empty);
                     _title = "Login";
                     _green_message = "Account Deleted";
