@@ -132,8 +132,16 @@ namespace SafeGuardWebApp.Tests
         [Fact]
         public void A_step_across_an_hour_shows_the_time_of_the_frame()
         {
-            var start = Today.AddHours(DateTime.Now.Hour);
-            var cut = _Open(start, "1");
+            var start = Today.AddHours(DateTime.Now.Hour == 5 ? 17 : 5);         // another hour than the one the page opens on
+            var cut = _Open(null, "1");
+            cut.WaitForAssertion(() => Assert.StartsWith("data:image/jpeg", cut.Find("#playerimg").GetAttribute("src")), TimeSpan.FromSeconds(10));
+            string first = cut.Find("#playerimg").GetAttribute("src");
+            Click(cut, "#navui_bottombar", "Time");
+            cut.WaitForAssertion(() => Click(cut, "#timeselector #left", start.ToString("hh:mm tt")));
+            cut.WaitForAssertion(() => Click(cut, "#timeselector #right", "00:00"));
+            Click(cut, "#timeselector .modal-footer", "Go To");
+            cut.WaitForAssertion(() => Assert.NotEqual(first, cut.Find("#playerimg").GetAttribute("src")), TimeSpan.FromSeconds(5));
+            _AssertFrame(cut, start);
             _Press(cut, 0);
             _Press(cut, 2);
             _AssertFrame(cut, start.AddSeconds(-1));
