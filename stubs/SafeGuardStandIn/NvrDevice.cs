@@ -89,7 +89,7 @@ namespace SafeGuardStandIn
             Users.Add(new NvrUser { Username = "admin", Password = "admin", AuthorityLevel = 0, Authorization = 127, DefaultUser = true });
             Users.Add(new NvrUser { Username = "user", Password = "user", AuthorityLevel = 1, Authorization = 1 | 8 | 64 });
 
-            DateTime now = DateTime.Now, minute = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerMinute));
+            DateTime now = DateTime.Now, minute = _Round(now, TimeSpan.FromMinutes(1), false);
             for (int id = 0; id < 4; id++)
             {
                 var camera = new NvrCamera { ID = id, Name = $"Camera {id + 1}" };
