@@ -150,7 +150,7 @@ namespace SafeGuardWebApp.Pages
 
         private async void OnCameraSelected(CameraSelector.CameraSelectedEventArgs e)
         {
-            _vplayer.Stop();
+            await _vplayer.Stop();
             _camera_id = e.CameraID;
             _camera_name = (await SGRemoteCalls.GetCameraName(_connection, _camera_id, "Camera"))!;
 
@@ -202,14 +202,14 @@ namespace SafeGuardWebApp.Pages
 			if (_day_selected == null) return;
 			_hour_selected = e.Index;
 			_minutes.Clear();
-			DateTime check = new(_day_selected.Value.Year, _day_selected.Value.Month, _day_selected.Value.Day, _hour_selected.Value, e.Index, 0);
+			DateTime check = new(_day_selected.Value.Year, _day_selected.Value.Month, _day_selected.Value.Day, _hour_selected.Value, 0, 0);
             await UpdateMinuteChart(_camera_id, check);
             MinuteChart?.SelectIndex(0, true);
 		}
 
 		private async void OnMinuteItemSelected(TimeChart.ItemSelectedEventArgs e)
 		{
-            _vplayer.Stop();
+            await _vplayer.Stop();
             _minute_selected = e.Index;
 			_date_selected = new DateTime(_day_selected!.Value.Year, _day_selected.Value.Month, _day_selected.Value.Day, _hour_selected!.Value, _minute_selected!.Value, 0);
 			/* Load the images */
@@ -257,18 +257,28 @@ namespace SafeGuardWebApp.Pages
 		{
 			if ( Interlocked.CompareExchange(ref _is_busy, 1, 0) == 0 )
 			{
-				JavascriptHelper.ViewportSize viewport = await JSHelper.GetViewportSize();
-				/* Has the size changed? */
-				if(viewport.Width != _old_viewport_width || viewport.Height != _old_viewport_height)
+				try
 				{
-					_old_viewport_width = viewport.Width;
-					_old_viewport_height = viewport.Height;
-                    _vplayer_width = Convert.ToInt32(_old_viewport_width * 0.8);
-					_vplayer_height = Convert.ToInt32(_old_viewport_height - 250);
-					_timechart_width = Convert.ToInt32(_old_viewport_width - 45).ToString()+"px";
-					StateHasChanged();
+					JavascriptHelper.ViewportSize viewport = await JSHelper.GetViewportSize();
+					/* Has the size changed? */
+					if(viewport.Width != _old_viewport_width || viewport.Height != _old_viewport_height)
+					{
+						_old_viewport_width = viewport.Width;
+						_old_viewport_height = viewport.Height;
+						_vplayer_width = Convert.ToInt32(_old_viewport_width * 0.8);
+						_vplayer_height = Convert.ToInt32(_old_viewport_height - 250);
+						_timechart_width = Convert.ToInt32(_old_viewport_width - 45).ToString()+"px";
+						await InvokeAsync(StateHasChanged);
+					}
 				}
-				_is_busy = 0;
+				catch (Exception e)
+				{
+					_WriteToDebugLog(e.Message);
+				}
+				finally
+				{
+					_is_busy = 0;
+				}
 			}
 		}
 
@@ -353,6 +363,7 @@ namespace SafeGuardWebApp.Pages
 				{
 					/* Cant connect to the site so navigate back to the site list */
 					SGPageManager.NavigateTo(PageManager.AppPages.SiteList);
+					return;
 				}
 
 				/* Simulate day selection to update the charts */

@@ -192,9 +192,12 @@ namespace SafeGuardWebApp.Tests
         public void Date_marks_the_recorded_days_of_the_month_shown_and_loads_only_a_recorded_day()
         {
             var cut = _Open(Today.AddMinutes(320));
+            Func<IEnumerable<string>> picked = () => cut.FindAll("#CalendarDialog td[style*='background:green']").Select(d => d.TextContent);
+            Assert.Empty(picked());
             Click(cut, "#navui_bottombar", "Date");
             Func<IEnumerable<string>> marked = () => cut.FindAll("#CalendarDialog td[style*='background:red']").Select(d => d.TextContent);
             cut.WaitForAssertion(() => Assert.Equal(new[] { Other.Day.ToString() }, marked()));
+            Assert.Equal(new[] { Today.Day.ToString() }, picked());
             Act(cut, () => cut.FindAll("#CalendarDialog th")[2].Click());
             cut.WaitForAssertion(() => Assert.Equal((Today.AddMonths(1).ToString("MMMM"), 0), (cut.Find("#CalendarDialog select").GetAttribute("value"), marked().Count())));
             Act(cut, () => cut.FindAll("#CalendarDialog th")[0].Click());

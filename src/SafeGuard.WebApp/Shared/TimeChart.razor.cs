@@ -31,7 +31,7 @@ public partial class TimeChart : ComponentBase
     public List<(bool hasvalue, string description)> Items
     {
         get { return _items; }
-        set { UpdateItems(value); }
+        set { _items = value; UpdateItems(value); }
     }
 
     [Parameter]

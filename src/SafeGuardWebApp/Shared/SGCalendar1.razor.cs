@@ -257,7 +257,7 @@ namespace SafeGuardWebApp.Shared
 
             public string BorderColour { get; set; } = "grey";
 
-            public int SelectedDay { get; set; } = 22;
+            public int SelectedDay { get; set; } = -1;
 
             private List<bool> _active_days = new List<bool>();
 

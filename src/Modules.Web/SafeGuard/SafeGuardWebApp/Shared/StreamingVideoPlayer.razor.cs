@@ -91,7 +91,10 @@ namespace SafeGuardWebApp.Shared
             {
                 int i = await GetCurrentPosition(player);
 
-                await OnVideoPaused.InvokeAsync(new TimeChangeEventArgs(i, _videocontrollers[player].TimeIndex[i]));
+                if (i > -1)
+                {
+                    await OnVideoPaused.InvokeAsync(new TimeChangeEventArgs(i, _videocontrollers[player].TimeIndex[i]));
+                }
             }
         }
 
@@ -133,7 +136,10 @@ namespace SafeGuardWebApp.Shared
                 {
                     int i = await GetCurrentPosition(player);
 
-                    await OnTimeChanged.InvokeAsync(new TimeChangeEventArgs(i, _videocontrollers[player].TimeIndex[i]));
+                    if (i > -1)
+                    {
+                        await OnTimeChanged.InvokeAsync(new TimeChangeEventArgs(i, _videocontrollers[player].TimeIndex[i]));
+                    }
                 }
             }
         }
