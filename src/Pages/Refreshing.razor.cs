@@ -9,7 +9,7 @@ using ILogger = SafeGuard.Core.Utilities.Logging.ILogger;
 
 namespace SafeGuardWebApp.Pages
 {
-    public partial class Refreshing : INavigationUIContainer
+    public partial class Refreshing : INavigationUIContainer, IDisposable
     {
         [Inject]
         private SafeGuardConfiguration Config { get; set; }
@@ -27,10 +27,21 @@ namespace SafeGuardWebApp.Pages
 
         protected override async Task OnParametersSetAsync()
         {
-            Navigator.LocationChanged += (sender, e) => UpdatePage();
+            Navigator.LocationChanged -= _LocationChanged;
+            Navigator.LocationChanged += _LocationChanged;
             UpdatePage();
 
             await Task.CompletedTask;
+        }
+
+        private void _LocationChanged(object sender, LocationChangedEventArgs e)
+        {
+            UpdatePage();
+        }
+
+        public void Dispose()
+        {
+            Navigator.LocationChanged -= _LocationChanged;
         }
 
         private void ReceiveConnection(ConnectionInformation connection)

@@ -409,7 +409,7 @@ namespace SafeGuardWebApp
 
             // get the version info
 
-            var version_number = double.Parse(await GetVersion(connection));
+            var version_number = double.Parse(await GetVersion(connection), System.Globalization.CultureInfo.InvariantCulture);
 
             if (version_number > 10.236)
             {
@@ -858,7 +858,7 @@ namespace SafeGuardWebApp
         public async Task<bool> HasStreamingSearchAbility(BaseRemoteCalls.ConnectionInformation connection)
         {
             var minimum_version = 10.237d;
-            var version_number = Convert.ToDouble(await GetVersion(connection));
+            var version_number = Convert.ToDouble(await GetVersion(connection), System.Globalization.CultureInfo.InvariantCulture);
 
             return version_number >= minimum_version;
         }

@@ -176,6 +176,10 @@ namespace SafeGuardWebApp.Tests
             cut.WaitForAssertion(() => Button(cut, ".page .page", "Reset"));
 
             _Type(cut, "Password", "newpass1");
+            _Type(cut, "Re-enter Password", "newpass2");
+            _Click(cut, "Reset");
+            cut.WaitForAssertion(() => Assert.Equal("Passwords do not match.", _Placeholder(cut, "ERROR")));
+            _Type(cut, "Password", "newpass1");
             _Type(cut, "Re-enter Password", "newpass1");
             _Click(cut, "Reset");
             cut.WaitForAssertion(() => Assert.Equal("Password reset, please login.", _Placeholder(cut, "Alert")));

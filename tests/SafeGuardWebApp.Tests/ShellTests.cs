@@ -44,6 +44,16 @@ namespace SafeGuardWebApp.Tests
         }
 
         [Fact]
+        public void Refreshing_redraws_once_a_navigation_however_often_its_parameters_are_set()
+        {
+            var cut = Render<Refreshing>();
+            cut.Render();
+            int renders = cut.RenderCount;
+            Navigation.NavigateTo("sitelist");
+            Assert.Equal(renders + 1, cut.RenderCount);
+        }
+
+        [Fact]
         public void Bars_fade_after_the_timeout_only_on_pages_that_ask_and_return_on_mouse_move()
         {
             StoreLocally("settings", "{\"AutoHideTopMenu\":true,\"AutoHideTimeout\":1}");

@@ -1,5 +1,6 @@
 extern alias standin;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using SafeGuardWebApp.Pages;
 using static SafeGuardWebApp.BaseRemoteCalls;
 using static SafeGuardWebApp.Shared.GroupSelector;
@@ -74,6 +75,18 @@ namespace SafeGuardWebApp.Tests
                 Assert.Contains("bg-success", page.FindAll(".badge")[3].ClassName);
                 Assert.Equal("1 Ok, 3 Not Ok", Button(cut, "#navui_bottombar", "1 Ok, 3 Not Ok").TextContent);
             }, TimeSpan.FromSeconds(10));
+        }
+
+        [Fact]
+        public async Task A_vitals_check_the_browser_fails_leaves_the_page_without_an_unhandled_error()
+        {
+            JSInterop.Setup<string>("sgHelper.encrypt", "no-crypto").SetException(new JSException("crypto.subtle is undefined"));
+            await Config.SaveSites(new List<ConnectionInformation> { Site("Plain HTTP", password: "no-crypto") });
+
+            var cut = RenderPage<SiteList>();
+            AssertEventually(() => JSInterop.Invocations["sgHelper.encrypt"].Any(i => (string)i.Arguments[0] == "no-crypto"), 10);
+            await cut.InvokeAsync(() => { });
+            await cut.InvokeAsync(() => Button(cut, "#navui_bottombar", "Waiting..."));
         }
 
         [Fact]

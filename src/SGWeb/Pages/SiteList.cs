@@ -53,6 +53,7 @@ namespace SafeGuardWebApp.Pages
 
         System.Threading.Timer? _timer;
         int _is_busy = 0;
+        bool _disposed = false;
 
         private DialogContentPending? dialog_pending;
 
@@ -230,7 +231,7 @@ namespace SafeGuardWebApp.Pages
         private bool _IsDirectWebAccessVersion(string version)
         {
             double min_guid_version = 10.237;
-            return Convert.ToDouble(version) >= min_guid_version;
+            return double.TryParse(version, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double version_number) && version_number >= min_guid_version;
         }
 
         private void EditClicked(string sitename)
@@ -322,7 +323,7 @@ namespace SafeGuardWebApp.Pages
                     Logger?.Write(Loglevel.Trace, "SiteList", "OnAfterRenderAsync", "ClosingActionPending");
                 }
 
-                if(settings.ShowConnectionVitals)
+                if(settings.ShowConnectionVitals && !_disposed)
                 {
                     _timer = new System.Threading.Timer(_timer_cb);
                     _timer.Change(TimeSpan.FromSeconds(1), TimeSpan.FromMinutes(1));
@@ -378,58 +379,66 @@ namespace SafeGuardWebApp.Pages
         {
             if (Interlocked.CompareExchange(ref _is_busy, 1, 0) == 0)
             {
-
-                Logger.Write(Loglevel.Trace, "SiteList", "_timer_cb", "Checking vitals");
-
-
-                List<BasicConnection> connections_to_check = new List<BasicConnection>();
-
-                foreach(var connection in _connections)
+                try
                 {
-                    if (connection.Sites == null || connection.Sites.Count == 0)
+                    Logger.Write(Loglevel.Trace, "SiteList", "_timer_cb", "Checking vitals");
+
+
+                    List<BasicConnection> connections_to_check = new List<BasicConnection>();
+
+                    foreach(var connection in _connections)
                     {
-                        BasicConnection basic_connection = new BasicConnection();
-                        basic_connection.ConnectionID = connection.ID;
-                        basic_connection.SerialNumber = connection.Host;
-                        basic_connection.encUser = await JSHelper.EncryptAsync(connection.Username);
-                        basic_connection.encPass = await JSHelper.EncryptAsync(connection.Password);
-                        basic_connection.Port = connection.Port;
-                        BasicConnection? check = connections_to_check.FirstOrDefault(c => c.ConnectionID == basic_connection.ConnectionID);
-                        if (check == null)
+                        if (connection.Sites == null || connection.Sites.Count == 0)
                         {
-                            connections_to_check.Add(basic_connection);
+                            BasicConnection basic_connection = new BasicConnection();
+                            basic_connection.ConnectionID = connection.ID;
+                            basic_connection.SerialNumber = connection.Host;
+                            basic_connection.encUser = await JSHelper.EncryptAsync(connection.Username);
+                            basic_connection.encPass = await JSHelper.EncryptAsync(connection.Password);
+                            basic_connection.Port = connection.Port;
+                            BasicConnection? check = connections_to_check.FirstOrDefault(c => c.ConnectionID == basic_connection.ConnectionID);
+                            if (check == null)
+                            {
+                                connections_to_check.Add(basic_connection);
+                            }
                         }
                     }
-                }
 
-                List<List<BasicConnection>>? spilt = ListHelpers.Split<BasicConnection>(connections_to_check, 5);
-                bool save_locally = false;
-                foreach (var set in spilt)
+                    List<List<BasicConnection>>? spilt = ListHelpers.Split<BasicConnection>(connections_to_check, 5);
+                    bool save_locally = false;
+                    foreach (var set in spilt)
+                    {
+                        (List<VitalsResponse> result, bool UpdateCache) = await _CheckVitals(set);
+                        _UpdateUIVitals(result);
+                        if (UpdateCache)
+                            save_locally = true;
+                    }
+
+
+                    List<VitalsResponse> multi_site_result = _CheckMulitSiteVitals(_connections, _vitals);
+
+                    if(multi_site_result.Count > 0)
+                    {
+                        _UpdateUIVitals(multi_site_result);
+                    }
+
+
+                    if (save_locally)
+                    {
+                        Logger.Write(Loglevel.Trace,"CheckVitals", "SiteList", "_timer_cb", "Updating local storage with new reponses");
+                        await LocalStorage.Write(SGConfig.GetUserID(), _vitals);
+                    }
+
+                    Logger.Write(Loglevel.Trace, "CheckVitals", "SiteList", "_timer_cb", "Finished Checking vitals");
+                }
+                catch (Exception e)
                 {
-                    (List<VitalsResponse> result, bool UpdateCache) = await _CheckVitals(set);
-                    _UpdateUIVitals(result);
-                    if (UpdateCache)
-                        save_locally = true;
+                    Logger.Write(Loglevel.Info, "SiteList", "_timer_cb", e.Message);
                 }
-
-
-                List<VitalsResponse> multi_site_result = _CheckMulitSiteVitals(_connections, _vitals);
-
-                if(multi_site_result.Count > 0)
+                finally
                 {
-                    _UpdateUIVitals(multi_site_result);
+                    _is_busy = 0;
                 }
-
-
-                if (save_locally)
-                {
-                    Logger.Write(Loglevel.Trace,"CheckVitals", "SiteList", "_timer_cb", "Updating local storage with new reponses");
-                    await LocalStorage.Write(SGConfig.GetUserID(), _vitals);
-                }
-
-                Logger.Write(Loglevel.Trace, "CheckVitals", "SiteList", "_timer_cb", "Finished Checking vitals");
-
-                _is_busy = 0;
             }
          }
 
@@ -545,6 +554,7 @@ namespace SafeGuardWebApp.Pages
 
         public void Dispose()
         {
+            _disposed = true;
             if(_timer != null)
             {
                 _timer.Change(-1, -1);

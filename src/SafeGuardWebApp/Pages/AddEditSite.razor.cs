@@ -223,6 +223,7 @@ namespace SafeGuardWebApp.Pages
             builder.OpenElement(8, "input");
             builder.AddAttribute(9, "checked", selected);
             builder.AddAttribute(10, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, () => CheckBoxChanged(type)));
+            builder.SetUpdatesAttributeName("checked");
             builder.AddAttribute(11, "class", "form-check-input mt-0");
             builder.AddAttribute(12, "type", "checkbox");
             builder.AddAttribute(13, "aria-label", "Checkbox for following text input");
@@ -414,7 +415,8 @@ namespace SafeGuardWebApp.Pages
                         _connection.Sites.Count < 2
                         ? false
                         : true;
-                    message = "Add 2 or more sites to use for multi-site.";
+                    if (_connection.Sites.Count < 2)
+                        message = "Add 2 or more sites to use for multi-site.";
                 }
 
                 if (continute_save && !string.IsNullOrEmpty(SiteID))

@@ -221,52 +221,62 @@ namespace SafeGuardWebApp.Pages
         {
             if (Monitor.TryEnter(CManager.Sync))
             {
-                if (!_IsPaused() && Interlocked.CompareExchange(ref _is_busy, 1, 0) == 0)
+                try
                 {
-                    if (_selected_index_do_first != null)
+                    if (!_IsPaused() && Interlocked.CompareExchange(ref _is_busy, 1, 0) == 0)
                     {
-                        await _GetAndUpdateImage(_selected_index_do_first.Value);
-                        _selected_index_do_first = null;
-                    }
-
-                    foreach (var item in CManager.Sources)
-                    {
-                        if (item.CameraID != -1)
+                        try
                         {
-                            bool state_now = await JSHelper.IsElementVisible(item.ElementID);
-                            CManager.Viewmanager.SetState(item.Index, state_now);
-                        }
-                    }
+                            if (_selected_index_do_first != null)
+                            {
+                                await _GetAndUpdateImage(_selected_index_do_first.Value);
+                                _selected_index_do_first = null;
+                            }
 
-                    var total_num = CManager.Sources.Count;
+                            foreach (var item in CManager.Sources)
+                            {
+                                if (item.CameraID != -1)
+                                {
+                                    bool state_now = await JSHelper.IsElementVisible(item.ElementID);
+                                    CManager.Viewmanager.SetState(item.Index, state_now);
+                                }
+                            }
 
-                    if (total_num>0)
-                    {
-                        if (_getimage_index >= total_num)
-                        {
-                            _getimage_index = 0;
-                        }
+                            var total_num = CManager.Sources.Count;
 
-                        bool do_something = CManager.Viewmanager.GetState(_getimage_index);
+                            if (total_num>0)
+                            {
+                                if (_getimage_index >= total_num)
+                                {
+                                    _getimage_index = 0;
+                                }
+
+                                bool do_something = CManager.Viewmanager.GetState(_getimage_index);
                         
-                        while (!do_something && _getimage_index < total_num - 1)
-                        {
-                            _getimage_index++;
-                            do_something = CManager.Viewmanager.GetState(_getimage_index);                        
-                        }
+                                while (!do_something && _getimage_index < total_num - 1)
+                                {
+                                    _getimage_index++;
+                                    do_something = CManager.Viewmanager.GetState(_getimage_index);                        
+                                }
 
-                        if (do_something)
-                        {
-                            await _GetAndUpdateImage(_getimage_index);
-                        }
+                                if (do_something)
+                                {
+                                    await _GetAndUpdateImage(_getimage_index);
+                                }
 
-                        _getimage_index++;
+                                _getimage_index++;
+                            }
+                        }
+                        finally
+                        {
+                            _is_busy = 0;
+                        }
                     }
-
-                    _is_busy = 0;
                 }
-
-                Monitor.Exit(CManager.Sync);
+                finally
+                {
+                    Monitor.Exit(CManager.Sync);
+                }
             }
         }
         private async Task _GetAndUpdateImage(int index)
@@ -283,7 +293,7 @@ namespace SafeGuardWebApp.Pages
                     _viewport_size = vp_size;
                     _narrow_screen = vp_size.Width <= 550 || vp_size.Height < 550;
 
-                    StateHasChanged();
+                    await InvokeAsync(StateHasChanged);
 
                     if (!_IsMessageImage(item.ImageURL))
                     {
@@ -321,56 +331,61 @@ namespace SafeGuardWebApp.Pages
 
             var return_image = string.Empty; //No image
 
-            _packet_id++;
-
-            var data = await SGRemoteCalls.GetImageDataStream(connection, cameraid, _packet_id, _single_view ? connection.ImageQualitySingleView : connection.ImageQuality);
-
-            if (!_camera_activity.ContainsKey(cameraid))
+            try
             {
-                _camera_activity[cameraid] = new CameraActivityCache(cameraid, 30.0);
-            }
+                _packet_id++;
 
-            if (data.Data != null && data.Data.Length > 0)
-            {
-                _camera_activity[cameraid].GotImageData();
-                if (!_anti_flicker.ContainsKey(cameraid))
+                var data = await SGRemoteCalls.GetImageDataStream(connection, cameraid, _packet_id, _single_view ? connection.ImageQualitySingleView : connection.ImageQuality);
+
+                if (!_camera_activity.ContainsKey(cameraid))
                 {
-                    _anti_flicker[cameraid] = new AntiFlickerImageCache(2500);
+                    _camera_activity[cameraid] = new CameraActivityCache(cameraid, 30.0);
                 }
 
-                _anti_flicker[cameraid].Add(data);
-
-                return_image = ImgFromBytes.GetURL(data.Data);
-
-                _CanSaveSampleImage(cameraid);
-            }
-            else
-            {                    
-                if (_anti_flicker.ContainsKey(cameraid))
+                if (data.Data != null && data.Data.Length > 0)
                 {
-                    if (_anti_flicker[cameraid].CanUseImage())
+                    _camera_activity[cameraid].GotImageData();
+                    if (!_anti_flicker.ContainsKey(cameraid))
                     {
-                        return_image = ImgFromBytes.GetURL(_anti_flicker[cameraid].GetImageData());
+                        _anti_flicker[cameraid] = new AntiFlickerImageCache(2500);
                     }
-                    else
-                    {
-                        return_image = data.VideoLoss ? MESSAGE_IMAGE_VIDEOLOSS : MESSAGE_IMAGE_NOVIDEO;
-                    }
+
+                    _anti_flicker[cameraid].Add(data);
+
+                    return_image = ImgFromBytes.GetURL(data.Data);
+
+                    _CanSaveSampleImage(cameraid);
                 }
                 else
-                {                        
-                    if (!_camera_activity[cameraid].IsConnectionDormant())
+                {                    
+                    if (_anti_flicker.ContainsKey(cameraid))
                     {
-                        return_image = MESSAGE_IMAGE_LOADING;
+                        if (_anti_flicker[cameraid].CanUseImage())
+                        {
+                            return_image = ImgFromBytes.GetURL(_anti_flicker[cameraid].GetImageData());
+                        }
+                        else
+                        {
+                            return_image = data.VideoLoss ? MESSAGE_IMAGE_VIDEOLOSS : MESSAGE_IMAGE_NOVIDEO;
+                        }
                     }
                     else
-                    {
-                        return_image = MESSAGE_IMAGE_NOVIDEO;
+                    {                        
+                        if (!_camera_activity[cameraid].IsConnectionDormant())
+                        {
+                            return_image = MESSAGE_IMAGE_LOADING;
+                        }
+                        else
+                        {
+                            return_image = MESSAGE_IMAGE_NOVIDEO;
+                        }
                     }
                 }
             }
-
-            Monitor.Exit(_sync);
+            finally
+            {
+                Monitor.Exit(_sync);
+            }
             return return_image;
         }
 
@@ -1080,6 +1095,7 @@ namespace SafeGuardWebApp.Pages
                 middle_spacing = middle_spacing + $"width:{Convert.ToInt32(100 / CManager.Columns - 0.5)}%";
             }
 
+            attributes.Add("style", middle_spacing);
                 return attributes;
         }
 

@@ -108,7 +108,7 @@ namespace SafeGuardWebApp.Shared
         private bool _IsDirectWebAccessVersion( string version )
         {
             double minimum = 10.237;
-            return (Convert.ToDouble(version) >= minimum);
+            return double.TryParse(version, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double version_number) && version_number >= minimum;
         }
     }
 }

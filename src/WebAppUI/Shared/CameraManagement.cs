@@ -287,7 +287,7 @@ namespace SafeGuardWebApp.Shared
                 remain = url.Replace(user_pass_combined + "@", string.Empty);
             }
 
-            if (!Uri.TryCreate(remain, UriKind.RelativeOrAbsolute, out safe_uri)) safe_uri = null;
+            if (!Uri.TryCreate(remain, UriKind.Absolute, out safe_uri)) safe_uri = null;
 
             return (username, password, safe_uri, url_encoded_username, url_encoded_password, url_cleaned);
         }

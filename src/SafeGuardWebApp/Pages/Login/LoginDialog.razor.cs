@@ -406,7 +406,7 @@ namespace SafeGuardWebApp.Pages.Login
                     break;
                 case "verify":
                     _title = "eMail Verification";
-                    var resultd = await _ValidateNewAccount(_GetUsernameFromUI(), _password, _verification_code, _code_entered);
+                    var resultd = _password == _password2 ? await _ValidateNewAccount(_GetUsernameFromUI(), _password, _verification_code, _code_entered) : (false, "Passwords do not match.");
                     if (resultd.Item1)
                     {
                         _code_entered = string.Empty;
@@ -417,6 +417,12 @@ namespace SafeGuardWebApp.Pages.Login
                         if (_dialog_state.HasFlag(LoginDialogState.CreateAccountPasswordReset))
                             _green_message = "Password reset, please login.";
                         _dialog_state = LoginDialogState.Login | LoginDialogState.Message;
+                    }
+                    else if (_dialog_state.HasFlag(LoginDialogState.CreateAccountPasswordReset))
+                    {
+                        _title = "Reset Password";
+                        _error_message = resultd.Item2;
+                        _dialog_state = LoginDialogState.CreateAccountPasswordReset | LoginDialogState.Error;
                     }
                     else
                     {
@@ -525,7 +531,7 @@ namespace SafeGuardWebApp.Pages.Login
                 else
                 {
                     _error_message = "Failed to delete account";
-                    _dialog_state = LoginDialogState.Message | LoginDialogState.DeleteAccount;
+                    _dialog_state = LoginDialogState.Error | LoginDialogState.DeleteAccount;
                 }
                 StateHasChanged();
             }

@@ -80,7 +80,7 @@ namespace SafeGuardWebApp.Shared
         }
         protected override void OnInitialized()
         {
-            buttons.Add(new FixedNavigationUI.FixedNavigationSelectionButton(Name: "Save", click: (text) =>
+            buttons.Add(new FixedNavigationUI.FixedNavigationSelectionButton(Name: "Save", click: async (text) =>
             {
                 ViewChangeArgs changeArgs = new ViewChangeArgs();
 
@@ -94,7 +94,7 @@ namespace SafeGuardWebApp.Shared
                 changeArgs.HidePagingButtons = _hide_paging_buttons;
 
 
-                SaveViewChange?.Invoke(changeArgs);
+                await (SaveViewChange?.Invoke(changeArgs) ?? Task.CompletedTask);
 
             }, HideDialogo: true));
 
