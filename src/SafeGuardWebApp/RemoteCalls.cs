@@ -166,16 +166,19 @@ namespace SafeGuardWebApp
 
                 var device = SGAzure.DeviceUtilities.Monitor.GetBasicDevice(serial_number);
 
-                if (device.IP.Contains("Serial Number Not Found") == false && connection.IsSerialNumber() == true)
+                if (device.IP.Contains("Serial Number Not Found") == false)
                 {
-                    connection.Host = device.IP;
-
-                    int port = 0;
-                    if (int.TryParse(device.Port, out port) == true)
+                    if (connection.IsSerialNumber() == true)
                     {
-                        if (port > 0)
+                        connection.Host = device.IP;
+
+                        int port = 0;
+                        if (int.TryParse(device.Port, out port) == true)
                         {
-                            connection.Port = port;
+                            if (port > 0)
+                            {
+                                connection.Port = port;
+                            }
                         }
                     }
                 }
@@ -257,7 +260,7 @@ namespace SafeGuardWebApp
                     if (success == false)
                     {
                         // try gateway for a serial number
-                        info.Host = info.SerialNumber + "@gateway";
+                        info.Host = host + "@gateway";
                         version = await GetVersion(info);
 
                         if (IsVersionValid(version) == true)
@@ -720,7 +723,7 @@ namespace SafeGuardWebApp
             var dr = new BaseRemoteCalls.GetDatafileResult();
             var webapi = (await _BaseRemoteCalls.PostRPCEx<GetNextDataFileParams, BaseRemoteCalls.GetDatafileResult>(connection, "WebAPI/GetNextDataFile", parameters, System.Threading.CancellationToken.None, true));
 
-            if (webapi != null)
+            if (webapi != null && webapi.Result != null)
             {
                 dr = await AddHeadersToUrlForServiceWorker(connection, webapi.Result);
             }

@@ -163,6 +163,10 @@ namespace SafeGuardWebApp.Tests
             cut = await _Reopen(site);
             cut.WaitForAssertion(() => Click(cut, "#navui_bottombar", "Search"), TimeSpan.FromSeconds(5));
             AssertNavigatedTo($"searchstream/{site.ID}/{site.ID}");
+            StoreLocally(site.ID + ".LegacySearch", "true");
+            cut = await _Reopen(site);
+            cut.WaitForAssertion(() => Click(cut, "#navui_bottombar", "Search"), TimeSpan.FromSeconds(5));
+            AssertNavigatedTo($"search/{site.ID}/{site.ID}");
 
             var user = Server.Nvrs[0].Users.Single(u => u.Username == "user");
             user.Authorization = 0;
@@ -196,6 +200,14 @@ namespace SafeGuardWebApp.Tests
                 Assert.Equal("Back Door", nvr.Cameras[1].Name);
                 DialogHidden("namecameras");
                 cut.WaitForAssertion(() => Assert.Equal("Back Door", _Names(cut)[1]), TimeSpan.FromSeconds(5));
+
+                // the NVR refuses an empty name: the user is told
+                _Option(cut, "Name Cameras");
+                cut.WaitForAssertion(() => Assert.Equal("Back Door", cut.FindAll("#namecameras input.form-control")[2].GetAttribute("value")), TimeSpan.FromSeconds(5));
+                Act(cut, () => cut.FindAll("#namecameras input.form-control")[2].Change(""));
+                Click(cut, "#namecameras .modal-footer", "Save");
+                cut.WaitForAssertion(() => Assert.Equal("ErrorInvalid camera 1 or empty nameOk", _RootDialog(cut)), TimeSpan.FromSeconds(5));
+                Assert.Equal("Back Door", nvr.Cameras[1].Name);
             }
             finally
             {
@@ -274,6 +286,13 @@ namespace SafeGuardWebApp.Tests
             _Option(cut, "Reset Start Camera");
             cut.WaitForAssertion(() => Click(cut, "#navui_root_dialog", "Yes"));
             AssertEventually(() => Config.LoadSiteById(site.ID).Result.StartCameraID == -1);
+        }
+
+        [Fact]
+        public void A_frame_cut_short_in_its_header_or_end_marker_gives_no_image()
+        {
+            Assert.Empty(StreamToByteUtilities.ConvertTo(new byte[] { 9, 8, 8, 9, 0, 0, 0, 1, 0, 0, 0 }).Data[0]);
+            Assert.False(StreamToByteUtilities.ContainsBytes(new byte[] { 9, 8, 8, 9 }, new byte[] { 1, 9, 8 }, 1));
         }
 
         [Fact]

@@ -70,18 +70,28 @@ namespace SafeGuardWebApp
         {
             if (Interlocked.CompareExchange(ref _is_busy, 1, 0) == 0)
             {
-                if (_messages.TryDequeue(out var s))
+                try
                 {
-                    if (!string.IsNullOrEmpty(_user_id))
+                    if (_messages.TryDequeue(out var s))
                     {
-                        await _Write($"[{_messages.Count}]," + s);
-                    }
-                    else
-                    {
-                        base.WriteLineCallback(s);
+                        if (!string.IsNullOrEmpty(_user_id))
+                        {
+                            await _Write($"[{_messages.Count}]," + s);
+                        }
+                        else
+                        {
+                            base.WriteLineCallback(s);
+                        }
                     }
                 }
-                _is_busy = 0;
+                catch (Exception e)
+                {
+                    base.WriteLineCallback(e.Message);
+                }
+                finally
+                {
+                    _is_busy = 0;
+                }
             }
         }
     }

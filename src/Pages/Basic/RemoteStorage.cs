@@ -47,6 +47,7 @@ namespace SafeGuardWebApp
                         }
                         catch (Exception e)
                         {
+                            _logger?.Write(Loglevel.Info, "RemoteStorage", "Read", name + " : " + e.Message);
                             ret = defaultValue;
                         }
                     }
@@ -88,6 +89,7 @@ namespace SafeGuardWebApp
                 }
                 catch (Exception e)
                 {
+                    _logger?.Write(Loglevel.Info, "RemoteStorage", "Write", name + " : " + e.Message);
                 }
 
                 if (success)
@@ -156,7 +158,7 @@ namespace SafeGuardWebApp
 
         public async Task<bool> Exists(string name)
         {
-            bool ret = _cache.Exists(name);
+            bool ret = _GetFromCache(name, out object _);
 
             if (!ret)
             {

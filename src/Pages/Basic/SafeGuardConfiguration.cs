@@ -170,11 +170,10 @@ namespace SafeGuardWebApp
         {
             T? ret = default_value;
 
-            ret = _cache.Read<T?>(_CACHE_KEY, $"{connection_id}.{name}", default(T));
-
-            if (ret == null)
+            if (!_cache.Read<T?>(_CACHE_KEY, $"{connection_id}.{name}", out ret))
             {
-                ret = await GetStorage().Read<T?>($"{connection_id}.{name}", default(T));
+                // A value type can't be null: read it with the caller's default
+                ret = await GetStorage().Read<T?>($"{connection_id}.{name}", typeof(T).IsValueType ? default_value : default(T));
                 if (ret != null)
                 {
                     _cache.Write(_CACHE_KEY, $"{connection_id}.{name}", ret, _CACHE_TIMEOUT);

@@ -44,6 +44,11 @@ namespace SafeGuardWebApp
                         break;
                     }
                 }
+                else
+                {
+                    ret = false;
+                    break;
+                }
             }
 
             return ret;
@@ -57,7 +62,8 @@ namespace SafeGuardWebApp
             byte[] start_image = new byte[] { 9, 8, 8, 9 };
             byte[] end_image = new byte[] { 9, 8, 8, 9 };
 
-            if (image_data.Length > start_image.Length + end_image.Length)
+            // start, packet id (4), video loss (1), status (4), data length (4), end
+            if (image_data.Length >= start_image.Length + 4 + 1 + 4 + 4 + end_image.Length)
             {
                 if (ContainsBytes(start_image, image_data, 0))
                 {

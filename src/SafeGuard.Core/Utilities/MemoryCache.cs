@@ -28,7 +28,7 @@ namespace SafeGuard.Core.Utilities
             {
                 if (entry.Expires <= DateTime.UtcNow)
                 {
-                    entries.TryRemove(key, out _);
+                    entries.TryRemove(new KeyValuePair<string, (object, DateTime)>(key, entry));
                 }
                 else if (entry.Value is T typed)
                 {

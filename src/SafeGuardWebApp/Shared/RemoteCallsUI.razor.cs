@@ -116,9 +116,17 @@ namespace SafeGuardWebApp.Shared
         {
 
             await _ShowPendingDialog(connection, "Saving...");
-            var result = string.IsNullOrEmpty(await SGRemoteCalls.SetCameraNames(connection, camera_names));
+            var error = await SGRemoteCalls.SetCameraNames(connection, camera_names);
+            var result = string.IsNullOrEmpty(error);
 
             await _ClosePendingDialog();
+
+            if (!result)
+            {
+                await Task.Delay(500);
+
+                await Dialogs.Show("Error", error);
+            }
 
         }
 

@@ -162,7 +162,8 @@ namespace SafeGuardWebApp
             {
                 _logger?.Write(Loglevel.information, "CameraSelectionHandler", "Camera info retreived from cache");
                 camera_items = camera_items_cached;
-                foreach (var camera in camera_items_cached)
+                //The special items were announced by _AddSpecialItems
+                foreach (var camera in camera_items_cached.Where(c => !SpecialSelectionItems.Contains(c)))
                 {
                     CameraItemReceived?.Invoke(this, new CameraItemReceivedEventArgs(camera));
                 }

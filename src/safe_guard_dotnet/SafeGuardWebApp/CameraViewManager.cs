@@ -83,14 +83,20 @@ namespace SafeGuardWebApp
 
         public string GetState()
         {
-            return string.Join(',',
-                _camera_states.Select(c => $"{c.Key}:{(c.Value.InView ? "1" : "0")}").ToList()
-                );
+            lock (_lock)
+            {
+                return string.Join(',',
+                    _camera_states.Select(c => $"{c.Key}:{(c.Value.InView ? "1" : "0")}").ToList()
+                    );
+            }
         }
 
         public List<int> GetStateCount()
         {
-            return _camera_states.Where(c => c.Value.InView).Select(c => c.Key).ToList();
+            lock (_lock)
+            {
+                return _camera_states.Where(c => c.Value.InView).Select(c => c.Key).ToList();
+            }
         }
         
         public TimeSpan? GetDuration(int index)

@@ -437,7 +437,7 @@ namespace SafeGuardWebApp
                 connection.SerialNumber = serial_number;
                 var relay_info = await SGAzure.ServiceBus.Relay.GetHttpRelayInfo(serial_number, web_rpc_method);
                 _servicebus_authorization = (relay_info.ContainsKey(KEY_SERVICEBUSAUTH)) ? relay_info[KEY_SERVICEBUSAUTH] : string.Empty;
-                string host_uri = relay_info[KEY_RESOURCEURI];
+                string host_uri = relay_info.ContainsKey(KEY_RESOURCEURI) ? relay_info[KEY_RESOURCEURI] : string.Empty;
                 host_uri = _AppendQueryString(host_uri, query_string);
 
 
@@ -608,6 +608,7 @@ namespace SafeGuardWebApp
                         catch (Exception ex)
                         {
                             string message = ex.Message;
+                            _logger?.Write(Loglevel.Info, _CLASS, "ParseResult", web_rpc_method + " : " + message);
                         }
                     }
                 }
