@@ -16,7 +16,7 @@ namespace SafeGuardWebApp.Tests
         private IRenderedComponent<MainLayout> _Open(ConnectionInformation site, string setting, string buttons = "SaveExitDelete")
         {
             var cut = RenderPage<Settings>(("SiteID", site.ID));
-            cut.WaitForAssertion(() => Assert.Equal(site.SiteName, cut.Find("article h2").TextContent));
+            cut.WaitForAssertion(() => Assert.Equal(site.SiteName, cut.Find("article h2").TextContent), TimeSpan.FromSeconds(5));
             AssertEventually(() => Services.GetRequiredService<BaseRemoteCalls>().IsConnected(site));
             Act(cut, () => cut.FindAll("a.dropdown-item").First(a => a.TextContent == setting).Click());
             cut.WaitForAssertion(() => Assert.Equal(buttons, cut.Find("#navui_bottombar").TextContent), TimeSpan.FromSeconds(5));
