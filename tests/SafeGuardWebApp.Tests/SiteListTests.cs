@@ -85,7 +85,7 @@ namespace SafeGuardWebApp.Tests
 
             var cut = RenderPage<SiteList>();
             AssertEventually(() => JSInterop.Invocations["sgHelper.encrypt"].Any(i => (string)i.Arguments[0] == "no-crypto"), 10);
-            await cut.InvokeAsync(() => { });
+            await cut.InvokeAsync(() => { });        // what the failed check posted to the browser thread has run by the next round trip
             await cut.InvokeAsync(() => Button(cut, "#navui_bottombar", "Waiting..."));
         }
 
