@@ -11,9 +11,9 @@ namespace SafeGuardWebApp.Shared
         // to set the buttons to the last know play state from the camera. _buttonclass[0] = Play, [1] = Reverse, etc.
         private int INDEX_BACK = 1;
         private int INDEX_STOP = 2;
-        private int INDEX_PLAY = 3;
-        private int INDEX_STEPFORWARD = 4;
-        private int INDEX_STEPBACK = 0;
+        private int INDEX_STEPFORWARD = 3;
+        private int INDEX_STEPBACK = 4;
+        private int INDEX_PLAY = 0;
         private string CLASS_UNSELECTED = "btn btn-outline-secondary";
         private string CLASS_SELECTED = "btn btn-success";
         private string CLASS_SELECTED_STOP = "btn btn-danger";
@@ -141,11 +141,11 @@ namespace SafeGuardWebApp.Shared
         
         protected override void OnInitialized()
         {
-            _buttonclass[INDEX_STEPFORWARD] = CLASS_UNSELECTED;
+            _buttonclass[INDEX_STEPBACK] = CLASS_UNSELECTED;
             _buttonclass[INDEX_BACK] = CLASS_UNSELECTED;
             _buttonclass[INDEX_STOP] = CLASS_UNSELECTED;
+            _buttonclass[INDEX_STEPFORWARD] = CLASS_UNSELECTED;
             _buttonclass[INDEX_PLAY] = CLASS_UNSELECTED;
-            _buttonclass[INDEX_STEPBACK] = CLASS_UNSELECTED;
         }
 
         double _slider_value = 1;
@@ -234,10 +234,10 @@ namespace SafeGuardWebApp.Shared
             _buttonclass[index] = theclass;
             this.StateHasChanged();
             OnButtonPressed.InvokeAsync(new PlayButtonPressedEventArgs((PlayDirection)index));
-            if(index == INDEX_PLAY || index == INDEX_STEPFORWARD)
+            if(index == INDEX_STEPFORWARD || index == INDEX_STEPBACK)
             {
+                _buttonclass[INDEX_STEPBACK] = CLASS_UNSELECTED;
                 _buttonclass[INDEX_STEPFORWARD] = CLASS_UNSELECTED;
-                _buttonclass[INDEX_PLAY] = CLASS_UNSELECTED;
             }
         }
 
