@@ -197,11 +197,11 @@ public class ClipCreator : ComponentBase
     {
         if (string.IsNullOrEmpty(_sample_imageurl))
         {
-            byte[] test = await SGRemoteCalls.GetSampleImage(_connection, _cameraid, 2);
+            byte[] jpgarray = await SGRemoteCalls.GetSampleImage(_connection, _cameraid, 2);
 
-            if (test.Length != 0)
+            if (jpgarray.Length != 0)
             {
-                _sample_imageurl = ImgFromBytes.GetURL(test);
+                _sample_imageurl = ImgFromBytes.GetURL(jpgarray);
 
                 if (string.IsNullOrEmpty(_sample_imageurl) == false)
                 {
