@@ -202,8 +202,8 @@ namespace SafeGuardWebApp.Pages
 			if (_day_selected == null) return;
 			_hour_selected = e.Index;
 			_minutes.Clear();
-			DateTime check = new(_day_selected.Value.Year, _day_selected.Value.Month, _day_selected.Value.Day, _hour_selected.Value, 0, 0);
-            await UpdateMinuteChart(_camera_id, check);
+			DateTime hour_start = new(_day_selected.Value.Year, _day_selected.Value.Month, _day_selected.Value.Day, _hour_selected.Value, 0, 0);
+            await UpdateMinuteChart(_camera_id, hour_start);
             MinuteChart?.SelectIndex(0, true);
 		}
 
