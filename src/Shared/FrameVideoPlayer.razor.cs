@@ -117,20 +117,18 @@ namespace SafeGuardWebApp.Shared
         public Dictionary<string, object> ConditionalPlaybackImageDIVAttributes()
         {
             var attributes = new Dictionary<string, object> { };
-            bool loading = _loading;
             var dimensions = GetDimensions();
 
-            attributes.Add("style", $"overflow:hidden;height:{dimensions.height}px;width:100%;position:absolute;opacity:{(loading ? "0" : "1")};text-align:center;background-color:black");
+            attributes.Add("style", $"overflow:hidden;height:{dimensions.height}px;width:100%;position:absolute;opacity:{(_loading ? "0" : "1")};text-align:center;background-color:black");
             _WriteToDebugLog($"ConditionalPlaybackImageDIVAttributes, height:{dimensions.height}, width:{dimensions.width}");
             return attributes;
         }
         public Dictionary<string, object> ConditionalLoadingImageDIVAttributes()
         {
             var attributes = new Dictionary<string, object> { };
-            bool loading = _loading;
             var dimensions = GetDimensions();
 
-            attributes.Add("style", $"z-index:9;overflow:hidden;height:{dimensions.height}px;width:100%;position:absolute;opacity:{(loading ? "1" : "0")};text-align:center;background-color:black");
+            attributes.Add("style", $"z-index:9;overflow:hidden;height:{dimensions.height}px;width:100%;position:absolute;opacity:{(_loading ? "1" : "0")};text-align:center;background-color:black");
             return attributes;
         }
         public Dictionary<string, object> ConditionalImageAttributes()
@@ -159,9 +157,7 @@ namespace SafeGuardWebApp.Shared
 
         private (int width, int height) GetDimensions()
         {
-            var width = Width;
-            var height = Height;
-            return (width, height);
+            return (Width, Height);
         }
         protected override void OnAfterRender(bool firstRender)
         {
@@ -205,8 +201,7 @@ namespace SafeGuardWebApp.Shared
 
         private void _WriteToDebugLog(string message)
         {
-            var logger = Logger;
-            logger?.Write(Loglevel.Info, "StreamingVideoPlayer", $"{message+""}");
+            Logger?.Write(Loglevel.Info, "StreamingVideoPlayer", $"{message+""}");
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)

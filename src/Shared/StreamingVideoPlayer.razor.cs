@@ -420,10 +420,7 @@ namespace SafeGuardWebApp.Shared
 
         private (int, int) GetDimensions(int player)
         {
-            var w = Width;
-            var h = Height;
-
-            return (w, h);
+            return (Width, Height);
         }
 
         protected override void OnAfterRender(bool firstRender)
