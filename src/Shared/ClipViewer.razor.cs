@@ -103,7 +103,7 @@ public class ClipViewer : ComponentBase
                     content.AddMarkupContent(54, "<br>\r\nStart Time : ");
                     content.AddContent(55, BaseRemoteCalls.ConvertToNVRStringTime(item.StartTime));
                     content.AddMarkupContent(56, "<br>\r\nDuration : ");
-                    content.AddContent(57, (object)item.Duration);
+                    content.AddContent(57, item.Duration);
                     content.AddMarkupContent(58, " Minutes<br>\r\nSize : ");
                     content.AddContent(59, item.ClipSize);
                     content.CloseElement();
