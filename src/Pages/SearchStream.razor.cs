@@ -266,8 +266,8 @@ namespace SafeGuardWebApp.Pages
 						_old_viewport_width = viewport.Width;
 						_old_viewport_height = viewport.Height;
 						_vplayer_width = Convert.ToInt32(_old_viewport_width * 0.8);
-						_vplayer_height = Convert.ToInt32(_old_viewport_height - 250);
-						_timechart_width = Convert.ToInt32(_old_viewport_width - 45).ToString()+"px";
+						_vplayer_height = _old_viewport_height - 250;
+						_timechart_width = (_old_viewport_width - 45).ToString()+"px";
 						await InvokeAsync(StateHasChanged);
 					}
 				}
