@@ -67,7 +67,7 @@ public partial class TimeSelector : ComponentBase
         _UpdateHours(_selected_hours);
         _UpdateMinutes(_selected_minutes);
 
-        await JSHelper.ShowDialog("timeselector", null);
+        await JSHelper.ShowDialog(DIALOG_NAME, null);
         StateHasChanged();
 
         await JSHelper.ScrollTo($"minutebutton{_selected_minute}");
