@@ -86,7 +86,7 @@ namespace SafeGuardWebApp.Pages
 			{
 				alignment = "float:right";
 			}
-			attributes.Add("style", $"color:{color};font-weight:bold;padding-left:5px;padding-right:5px;{alignment};white-space: nowrap;font-size:{1}em");
+			attributes.Add("style", $"color:{color};font-weight:bold;padding-left:5px;padding-right:5px;{alignment};white-space: nowrap;font-size:1em");
 			return attributes;
 		}
 
