@@ -225,9 +225,9 @@ namespace SafeGuardWebApp.Pages
         private async void OnVideoTimeChanged(StreamingVideoPlayer.TimeChangeEventArgs e)
         {
             _WriteToDebugLog($"video player pos:{e.Position}, {BaseRemoteCalls.ConvertToNVRStringTime(e.Time)}");
-			bool hour_changed = _date_selected!.Value.Hour != e.Time.Hour ? true : false;
-			bool day_changed = _date_selected!.Value.Day != e.Time.Day ? true : false;
-			bool minute_changed = _date_selected!.Value.Minute != e.Time.Minute ? true : false;
+			bool hour_changed = _date_selected!.Value.Hour != e.Time.Hour;
+			bool day_changed = _date_selected!.Value.Day != e.Time.Day;
+			bool minute_changed = _date_selected!.Value.Minute != e.Time.Minute;
 			_date_selected = e.Time;
 
             if (day_changed)
