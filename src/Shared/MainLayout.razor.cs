@@ -53,7 +53,7 @@ namespace SafeGuardWebApp.Shared
 
                 MouseActivity.NoActivity += MouseActivity_NoActivity;
 
-                (FixedNav as FixedNavigationUI).SetTitleText("CALLENEX Digital v" + await JSHelper.GetCurrentPWAVerion());
+                FixedNav.SetTitleText("CALLENEX Digital v" + await JSHelper.GetCurrentPWAVerion());
 
                 this.StateHasChanged();
             }
