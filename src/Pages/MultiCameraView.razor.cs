@@ -1056,15 +1056,15 @@ namespace SafeGuardWebApp.Pages
 
 
         private int _is_busy = 0; //Use Atomic operations here, sadly enough
-        private int _is_enabled = 0;
+        private int _is_paused = 0;
         private void _PauseLiveImages(bool pause)
         {
-            Interlocked.Exchange(ref _is_enabled, pause ? 1 : 0);
+            Interlocked.Exchange(ref _is_paused, pause ? 1 : 0);
         }
 
         private bool _IsPaused()
         {
-            return _is_enabled == 1;
+            return _is_paused == 1;
         }
 
         //Lets do the shknky show/hide camera selection thing
