@@ -234,9 +234,9 @@ namespace SafeGuardWebApp.Pages
             return double.TryParse(version, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double version_number) && version_number >= min_guid_version;
         }
 
-        private void EditClicked(string sitename)
+        private void EditClicked(string siteid)
         {
-            SGPageManager.NavigateTo(PageManager.AppPages.AddEditSite, WebUtility.UrlEncode(sitename));
+            SGPageManager.NavigateTo(PageManager.AppPages.AddEditSite, WebUtility.UrlEncode(siteid));
         }
 
         private async void ConnectClicked(string siteid)
