@@ -268,7 +268,7 @@ namespace SafeGuardWebApp.Pages
                 button.ButtonVariant = "success";
                 button.Callback = new Action<string>(text =>
                 {
-                    SGPageManager.NavigateTo(PageManager.AppPages.AddEditSite, Array.Empty<string>());
+                    SGPageManager.NavigateTo(PageManager.AppPages.AddEditSite);
                 });
                 argsbottom.SelectionButtons.Add(button);
 
