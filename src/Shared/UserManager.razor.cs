@@ -192,7 +192,7 @@ namespace SafeGuardWebApp.Shared
             if (firstRender)
             {
                 await _RefreshUsers("");
-                SetupBottomButtonsCallback((new List<string>() { "Save", "Exit", "Delete" }));
+                SetupBottomButtonsCallback(new List<string>() { "Save", "Exit", "Delete" });
                 StateHasChanged();
             }
         }
