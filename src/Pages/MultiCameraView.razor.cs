@@ -139,7 +139,7 @@ namespace SafeGuardWebApp.Pages
 
         void IDisposable.Dispose()
         {
-            _timer.Change(-1, -1);
+            _timer.Change(Timeout.Infinite, Timeout.Infinite);
 
            
             CManager.Viewmanager.SplitChangeRequest -= CViewManager_SplitChangeRequest;

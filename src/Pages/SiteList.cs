@@ -557,7 +557,7 @@ namespace SafeGuardWebApp.Pages
             _disposed = true;
             if(_timer != null)
             {
-                _timer.Change(-1, -1);
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
                 _timer.Dispose();
                 System.GC.SuppressFinalize(this);
             }
