@@ -234,9 +234,9 @@ namespace SafeGuardWebApp.Pages
             return double.TryParse(version, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double version_number) && version_number >= min_guid_version;
         }
 
-        private void EditClicked(string sitename)
+        private void EditClicked(string siteid)
         {
-            SGPageManager.NavigateTo(PageManager.AppPages.AddEditSite, WebUtility.UrlEncode(sitename));
+            SGPageManager.NavigateTo(PageManager.AppPages.AddEditSite, WebUtility.UrlEncode(siteid));
         }
 
         private async void ConnectClicked(string siteid)
@@ -268,7 +268,7 @@ namespace SafeGuardWebApp.Pages
                 button.ButtonVariant = "success";
                 button.Callback = new Action<string>(text =>
                 {
-                    SGPageManager.NavigateTo(PageManager.AppPages.AddEditSite, Array.Empty<string>());
+                    SGPageManager.NavigateTo(PageManager.AppPages.AddEditSite);
                 });
                 argsbottom.SelectionButtons.Add(button);
 
@@ -557,7 +557,7 @@ namespace SafeGuardWebApp.Pages
             _disposed = true;
             if(_timer != null)
             {
-                _timer.Change(-1, -1);
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
                 _timer.Dispose();
                 System.GC.SuppressFinalize(this);
             }
