@@ -230,8 +230,8 @@ namespace SafeGuardWebApp.Pages
 
         private bool _IsDirectWebAccessVersion(string version)
         {
-            double min_guid_version = 10.237;
-            return double.TryParse(version, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double version_number) && version_number >= min_guid_version;
+            double minimum = 10.237;
+            return double.TryParse(version, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double version_number) && version_number >= minimum;
         }
 
         private void EditClicked(string siteid)
