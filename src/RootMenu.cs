@@ -59,10 +59,10 @@ namespace SafeGuardWebApp
             menu.SetRootMenu(root);
         }
 
-        private List<FixedNavigationUI.FixedNavigationSelectionItem> GetSubItems1()
+        private List<FixedNavigationUI.FixedNavigationSelectionItem> GetSiteItems()
         {
             var item1 = new FixedNavigationUI.FixedNavigationSelectionItem("Add Site");
-            item1.SubItems.AddRange(GetSubItems2());
+            item1.SubItems.AddRange(GetAddSiteItems());
             item1.ShowMenuFooter = true;
             item1.ShowCancelButton = true;
 
@@ -79,7 +79,7 @@ namespace SafeGuardWebApp
                 };
         }
 
-        private List<FixedNavigationUI.FixedNavigationSelectionItem> GetSubItems2()
+        private List<FixedNavigationUI.FixedNavigationSelectionItem> GetAddSiteItems()
         {
             var item1 = new FixedNavigationUI.FixedNavigationSelectionItem("Add Big Site");
             item1.ShowMenuFooter = true;
