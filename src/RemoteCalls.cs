@@ -803,18 +803,18 @@ namespace SafeGuardWebApp
                 camera_name_params.cameraid_to_names.Add(entry);
 
             var result = (await _BaseRemoteCalls.PostRPCEx<SetCameraNamesParams, string>(connection, "Cameras/SetCameraNames", camera_name_params, System.Threading.CancellationToken.None, false));
-            string arguments = "User Not Authorized";
+            string error = "User Not Authorized";
 
             if (result != null)
-                arguments = result.Result;
+                error = result.Result;
 
-            if (arguments == "no error")
+            if (error == "no error")
                 _BaseRemoteCalls.ResetResponseCache(connection, "Search/GetNames");
 
-            if (arguments == "no error")
-                arguments = string.Empty;
+            if (error == "no error")
+                error = string.Empty;
 
-            return arguments;
+            return error;
         }
 
         /// <summary>
