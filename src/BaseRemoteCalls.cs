@@ -426,7 +426,7 @@ namespace SafeGuardWebApp
             {
                 service_name = @"/framegrabsecure/";
             }
-            string _servicebus_authorization = string.Empty;
+            string servicebus_authorization = string.Empty;
             string KEY_SERVICEBUSAUTH = "ServiceBusAuthorization";
             string KEY_RESOURCEURI = "resourceuri_proxy";
 
@@ -436,13 +436,13 @@ namespace SafeGuardWebApp
                 _logger?.Write(Loglevel.Verbose, _CLASS, "GetConnectionUriAsync", connection.ToString() + ", Gateway connection attempt");
                 connection.SerialNumber = serial_number;
                 var relay_info = await SGAzure.ServiceBus.Relay.GetHttpRelayInfo(serial_number, web_rpc_method);
-                _servicebus_authorization = (relay_info.ContainsKey(KEY_SERVICEBUSAUTH)) ? relay_info[KEY_SERVICEBUSAUTH] : string.Empty;
+                servicebus_authorization = (relay_info.ContainsKey(KEY_SERVICEBUSAUTH)) ? relay_info[KEY_SERVICEBUSAUTH] : string.Empty;
                 string host_uri = relay_info.ContainsKey(KEY_RESOURCEURI) ? relay_info[KEY_RESOURCEURI] : string.Empty;
                 host_uri = _AppendQueryString(host_uri, query_string);
 
 
 
-                if (!string.IsNullOrEmpty(_servicebus_authorization) && relay_info.ContainsKey(KEY_RESOURCEURI))
+                if (!string.IsNullOrEmpty(servicebus_authorization) && relay_info.ContainsKey(KEY_RESOURCEURI))
                 {
                     uri = new Uri(host_uri);
                     _SetHostInfo(connection, uri.Host, uri.Scheme, uri.Port, host_uri);
@@ -511,7 +511,7 @@ namespace SafeGuardWebApp
                 _SetHostInfo(connection, uri.Host, uri.Scheme, uri.Port, uri.ToString());
             }
 
-            return (uri, _servicebus_authorization);
+            return (uri, servicebus_authorization);
         }
         /// <summary>
         /// PostRPC
