@@ -42,7 +42,7 @@ namespace SafeGuardWebApp
             {
                 if (_timer == null)
                 {
-                    _timer = new Timer(_t_cb);
+                    _timer = new Timer(_timer_cb);
                     _timer.Change(1, 1);
                 }
                 _messages.Enqueue(line_output);
@@ -66,7 +66,7 @@ namespace SafeGuardWebApp
             }
         }
 
-        private async void _t_cb(object state)
+        private async void _timer_cb(object state)
         {
             if (Interlocked.CompareExchange(ref _is_busy, 1, 0) == 0)
             {
