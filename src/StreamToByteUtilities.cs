@@ -79,11 +79,11 @@ namespace SafeGuardWebApp
                     Buffer.BlockCopy(image_data, start_image.Length + packid.Length + videloss.Length, status, 0, 4);
                     var data_status = ConvertFromNetworkByteOrder(status);
 
-                    byte[] datales = new byte[4];
-                    Buffer.BlockCopy(image_data, start_image.Length + packid.Length + videloss.Length + status.Length, datales, 0, 4);
-                    var data_length = ConvertFromNetworkByteOrder(datales);
+                    byte[] datalen = new byte[4];
+                    Buffer.BlockCopy(image_data, start_image.Length + packid.Length + videloss.Length + status.Length, datalen, 0, 4);
+                    var data_length = ConvertFromNetworkByteOrder(datalen);
 
-                    var start_of_image_index = start_image.Length + packid.Length + videloss.Length + status.Length + datales.Length;
+                    var start_of_image_index = start_image.Length + packid.Length + videloss.Length + status.Length + datalen.Length;
                     if (ContainsBytes(end_image, image_data, start_of_image_index))
                     {
                         start_of_image_index += end_image.Length;
