@@ -1328,7 +1328,7 @@ namespace SafeGuardWebApp
 
             if (user != null)
             {
-                authorized = ((BaseRemoteCalls.UserAuthority)user.Authorization).HasFlag(authority) || user.AuthorityLevel == 0;
+                authorized = ((BaseRemoteCalls.UserAuthority)user.Authorization).HasFlag(authority) || user.AuthorityLevel == (int)BaseRemoteCalls.UserLevel.Administrator;
             }
 
             return authorized;
