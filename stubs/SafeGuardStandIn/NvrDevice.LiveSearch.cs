@@ -78,7 +78,7 @@ namespace SafeGuardStandIn
         private object _GetUser(RpcRequest request, NvrUser user)
         {
             var target = Users.FirstOrDefault(u => string.Equals(u.Username, request.GetString("username"), StringComparison.OrdinalIgnoreCase));
-            if (target == null || (target != user && !HasAuthority(user, 4)))
+            if (target == null || (target != user && !HasAuthority(user, _SETUP_USERS)))
             {
                 return target == null ? "User not found" : AuthenticationError("the user may not read other users");
             }
@@ -93,7 +93,7 @@ namespace SafeGuardStandIn
 
         private object _SetCameraNames(RpcRequest request, NvrUser user)
         {
-            if (!HasAuthority(user, 2))
+            if (!HasAuthority(user, _SETUP_CAMERAS))
             {
                 return "User not authorized to set up cameras";
             }
