@@ -587,7 +587,7 @@ namespace SafeGuardWebApp
                                     try
                                     {
                                         bool bool_result;
-                                        if (bool.TryParse((string?)json_result.ToString(), out bool_result))
+                                        if (bool.TryParse(json_result.ToString(), out bool_result))
                                         {
                                             result.Result = (T?)(object?)bool_result;
                                         }
@@ -600,7 +600,7 @@ namespace SafeGuardWebApp
                                 {
                                     Stopwatch stopWatch = new Stopwatch();
                                     stopWatch.Start();
-                                    result.Result = JsonConvert.DeserializeObject<T>((string?)json_result.ToString() ?? "", _SetMicrosftDateFormatSettings());
+                                    result.Result = JsonConvert.DeserializeObject<T>(json_result.ToString() ?? "", _SetMicrosftDateFormatSettings());
                                 }
 
                             }

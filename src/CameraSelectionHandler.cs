@@ -104,7 +104,7 @@ namespace SafeGuardWebApp
 
             var cachekey = $"CameraSelectionHandler.Cameras.{_connection.GetKey()}";
 
-            var completeargs = (CameraItemsCompleteEventArgs)null;
+            CameraItemsCompleteEventArgs completeargs = null;
             var camera_items = new List<CameraItem>();
 
             _AddSpecialItems(camera_items);

@@ -209,7 +209,7 @@ namespace SafeGuardWebApp
         /// <returns></returns>
         public async Task<string> GetVersion(BaseRemoteCalls.ConnectionInformation connection)
         {
-            string version = _BaseRemoteCalls.GetVersion(connection).ToString();
+            string version = _BaseRemoteCalls.GetVersion(connection);
 
             if (version == "-1")
             {
