@@ -36,7 +36,7 @@ namespace SafeGuardStandIn
             height = Math.Clamp(height, 16, 1080);
             byte[] colour = _colours[Math.Abs(camera_id) % _colours.Length];
             var rgb = new byte[width * height * 3];
-            int bar_x = (int)(time.Second * 1000 + time.Millisecond) * width / 60000;
+            int bar_x = (time.Second * 1000 + time.Millisecond) * width / 60000;
             int bar_width = Math.Max(2, width / 40);
             for (int y = 0; y < height; y++)
             {
