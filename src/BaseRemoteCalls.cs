@@ -6,7 +6,6 @@ using SGAzure.AzureTable;
 using SGAzure.DeviceUtilities;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -598,8 +597,6 @@ namespace SafeGuardWebApp
                                 }
                                 else
                                 {
-                                    Stopwatch stopWatch = new Stopwatch();
-                                    stopWatch.Start();
                                     result.Result = JsonConvert.DeserializeObject<T>(json_result.ToString() ?? "", _SetMicrosftDateFormatSettings());
                                 }
 

@@ -702,7 +702,7 @@ namespace SafeGuardWebApp
             set_resolution.connection_id = connection_id;
             set_resolution.resolution = resolution;
 
-            var on_screen_response = (await _BaseRemoteCalls.PostRPCEx<SetSearchResolutionParams, string>(connection, "Search/SetRemoteViewingResolution", set_resolution, System.Threading.CancellationToken.None, false));
+            await _BaseRemoteCalls.PostRPCEx<SetSearchResolutionParams, string>(connection, "Search/SetRemoteViewingResolution", set_resolution, System.Threading.CancellationToken.None, false);
         }
 
         /// <summary>
