@@ -53,7 +53,6 @@ namespace SafeGuardWebApp
             Columns = cameras_per_row;
             _camera_sources.RemoveAll(c => c.CameraID == CameraSource.GetSpacerID());
             Rows = Convert.ToInt32(Math.Ceiling((double)_camera_sources.Count / (double)cameras_per_row));
-            Math.Ceiling((double)_camera_sources.Count / (double)cameras_per_row);
 
             int newtot = Rows * cameras_per_row;
             int oldtot = _camera_sources.Count;
