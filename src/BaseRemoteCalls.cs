@@ -6,7 +6,6 @@ using SGAzure.AzureTable;
 using SGAzure.DeviceUtilities;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -426,7 +425,7 @@ namespace SafeGuardWebApp
             {
                 service_name = @"/framegrabsecure/";
             }
-            string _servicebus_authorization = string.Empty;
+            string servicebus_authorization = string.Empty;
             string KEY_SERVICEBUSAUTH = "ServiceBusAuthorization";
             string KEY_RESOURCEURI = "resourceuri_proxy";
 
@@ -436,13 +435,13 @@ namespace SafeGuardWebApp
                 _logger?.Write(Loglevel.Verbose, _CLASS, "GetConnectionUriAsync", connection.ToString() + ", Gateway connection attempt");
                 connection.SerialNumber = serial_number;
                 var relay_info = await SGAzure.ServiceBus.Relay.GetHttpRelayInfo(serial_number, web_rpc_method);
-                _servicebus_authorization = (relay_info.ContainsKey(KEY_SERVICEBUSAUTH)) ? relay_info[KEY_SERVICEBUSAUTH] : string.Empty;
+                servicebus_authorization = (relay_info.ContainsKey(KEY_SERVICEBUSAUTH)) ? relay_info[KEY_SERVICEBUSAUTH] : string.Empty;
                 string host_uri = relay_info.ContainsKey(KEY_RESOURCEURI) ? relay_info[KEY_RESOURCEURI] : string.Empty;
                 host_uri = _AppendQueryString(host_uri, query_string);
 
 
 
-                if (!string.IsNullOrEmpty(_servicebus_authorization) && relay_info.ContainsKey(KEY_RESOURCEURI))
+                if (!string.IsNullOrEmpty(servicebus_authorization) && relay_info.ContainsKey(KEY_RESOURCEURI))
                 {
                     uri = new Uri(host_uri);
                     _SetHostInfo(connection, uri.Host, uri.Scheme, uri.Port, host_uri);
@@ -511,7 +510,7 @@ namespace SafeGuardWebApp
                 _SetHostInfo(connection, uri.Host, uri.Scheme, uri.Port, uri.ToString());
             }
 
-            return (uri, _servicebus_authorization);
+            return (uri, servicebus_authorization);
         }
         /// <summary>
         /// PostRPC
@@ -587,7 +586,7 @@ namespace SafeGuardWebApp
                                     try
                                     {
                                         bool bool_result;
-                                        if (bool.TryParse((string?)json_result.ToString(), out bool_result))
+                                        if (bool.TryParse(json_result.ToString(), out bool_result))
                                         {
                                             result.Result = (T?)(object?)bool_result;
                                         }
@@ -598,9 +597,7 @@ namespace SafeGuardWebApp
                                 }
                                 else
                                 {
-                                    Stopwatch stopWatch = new Stopwatch();
-                                    stopWatch.Start();
-                                    result.Result = JsonConvert.DeserializeObject<T>((string?)json_result.ToString() ?? "", _SetMicrosftDateFormatSettings());
+                                    result.Result = JsonConvert.DeserializeObject<T>(json_result.ToString() ?? "", _SetMicrosftDateFormatSettings());
                                 }
 
                             }

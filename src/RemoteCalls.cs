@@ -209,7 +209,7 @@ namespace SafeGuardWebApp
         /// <returns></returns>
         public async Task<string> GetVersion(BaseRemoteCalls.ConnectionInformation connection)
         {
-            string version = _BaseRemoteCalls.GetVersion(connection).ToString();
+            string version = _BaseRemoteCalls.GetVersion(connection);
 
             if (version == "-1")
             {
@@ -702,7 +702,7 @@ namespace SafeGuardWebApp
             set_resolution.connection_id = connection_id;
             set_resolution.resolution = resolution;
 
-            var on_screen_response = (await _BaseRemoteCalls.PostRPCEx<SetSearchResolutionParams, string>(connection, "Search/SetRemoteViewingResolution", set_resolution, System.Threading.CancellationToken.None, false));
+            await _BaseRemoteCalls.PostRPCEx<SetSearchResolutionParams, string>(connection, "Search/SetRemoteViewingResolution", set_resolution, System.Threading.CancellationToken.None, false);
         }
 
         /// <summary>
@@ -803,18 +803,18 @@ namespace SafeGuardWebApp
                 camera_name_params.cameraid_to_names.Add(entry);
 
             var result = (await _BaseRemoteCalls.PostRPCEx<SetCameraNamesParams, string>(connection, "Cameras/SetCameraNames", camera_name_params, System.Threading.CancellationToken.None, false));
-            string arguments = "User Not Authorized";
+            string error = "User Not Authorized";
 
             if (result != null)
-                arguments = result.Result;
+                error = result.Result;
 
-            if (arguments == "no error")
+            if (error == "no error")
                 _BaseRemoteCalls.ResetResponseCache(connection, "Search/GetNames");
 
-            if (arguments == "no error")
-                arguments = string.Empty;
+            if (error == "no error")
+                error = string.Empty;
 
-            return arguments;
+            return error;
         }
 
         /// <summary>
@@ -1328,7 +1328,7 @@ namespace SafeGuardWebApp
 
             if (user != null)
             {
-                authorized = ((BaseRemoteCalls.UserAuthority)user.Authorization).HasFlag(authority) || user.AuthorityLevel == 0;
+                authorized = ((BaseRemoteCalls.UserAuthority)user.Authorization).HasFlag(authority) || user.AuthorityLevel == (int)BaseRemoteCalls.UserLevel.Administrator;
             }
 
             return authorized;
