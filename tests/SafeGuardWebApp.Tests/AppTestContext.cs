@@ -28,6 +28,7 @@ namespace SafeGuardWebApp.Tests
             JSInterop.Mode = JSRuntimeMode.Loose;
             JSInterop.AddInvocationHandler(new LocalStorageHandler(JSInterop));
             Program.AddServices(Services, "http://localhost/", configuration["CloudAddress"]);
+            Services.AddSingleton<IJSRuntime>(new BrowserThreadJSRuntime(JSInterop.JSRuntime, _dispatcher));
             typeof(Bunit.Rendering.BunitRenderer).GetField("<Dispatcher>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Renderer, _dispatcher);
         }
 
@@ -45,7 +46,7 @@ namespace SafeGuardWebApp.Tests
         /// <summary>What the browser's localStorage holds for a key.</summary>
         protected void StoreLocally(string key, string json)
         {
-            JSInterop.JSRuntime.InvokeVoidAsync("localStorage.setItem", key, json);
+            Services.GetRequiredService<IJSRuntime>().InvokeVoidAsync("localStorage.setItem", key, json);
         }
 
         /// <summary>Waits for the app to navigate to this address (relative to the app's base).</summary>
@@ -98,13 +99,36 @@ namespace SafeGuardWebApp.Tests
         {
             var listener = JSInterop.Invocations["sgHelper.showDialog"].Last(i => (string)i.Arguments[0] == name).Arguments[1];
             var target = listener.GetType().GetProperty("Value").GetValue(listener);
-            ((Task)target.GetType().GetMethod("DialogClosed").Invoke(target, new object[] { name })).Wait();
+            _dispatcher.InvokeAsync(() => (Task)target.GetType().GetMethod("DialogClosed").Invoke(target, new object[] { name })).Wait();
         }
 
         /// <summary>The input of the input group labelled with this text.</summary>
         protected static AngleSharp.Dom.IElement Field<T>(IRenderedComponent<T> cut, string label) where T : IComponent
         {
             return cut.FindAll(".input-group").First(g => g.QuerySelector(".input-group-text")?.TextContent.Trim() == label).QuerySelector("input, select");
+        }
+
+        /// <summary>
+        /// Makes the JS calls of the test's own thread on the browser thread, as the browser has only that one:
+        /// bunit's JSInterop keeps its record of the calls without a lock.
+        /// </summary>
+        private class BrowserThreadJSRuntime : IJSRuntime
+        {
+            private readonly IJSRuntime _js;
+            private readonly BrowserThreadDispatcher _dispatcher;
+
+            public BrowserThreadJSRuntime(IJSRuntime js, BrowserThreadDispatcher dispatcher)
+            {
+                _js = js;
+                _dispatcher = dispatcher;
+            }
+
+            public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object[] args) => InvokeAsync<TValue>(identifier, CancellationToken.None, args);
+
+            public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object[] args)
+            {
+                return _dispatcher.CheckAccess() ? _js.InvokeAsync<TValue>(identifier, cancellationToken, args) : new ValueTask<TValue>(_dispatcher.InvokeAsync(() => _js.InvokeAsync<TValue>(identifier, cancellationToken, args).AsTask()));
+            }
         }
 
         /// <summary>Answers localStorage.getItem with the last value setItem wrote for that key.</summary>

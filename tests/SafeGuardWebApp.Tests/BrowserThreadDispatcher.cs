@@ -34,7 +34,18 @@ namespace SafeGuardWebApp.Tests
                 }
             }) { IsBackground = true, Name = "browser" };
             _thread.Start();
+            // A timer made in a long piece of work (a first render) would otherwise fire once on another thread before that work ends.
+            new Thread(() =>
+            {
+                while (!_work.IsAddingCompleted)
+                {
+                    _RedirectTimers(context);
+                    Thread.Sleep(TIMER_WATCH_MS);
+                }
+            }) { IsBackground = true, Name = "browser timers" }.Start();
         }
+
+        private const int TIMER_WATCH_MS = 5;
 
         /// <summary>What the pages left unhandled (the browser would show its error bar).</summary>
         public ConcurrentQueue<Exception> Errors { get; } = new ConcurrentQueue<Exception>();
