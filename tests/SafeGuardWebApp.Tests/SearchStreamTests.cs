@@ -12,6 +12,16 @@ namespace SafeGuardWebApp.Tests
         public SearchStreamTests(StandInFixture fixture) : base(fixture)
         {
             JSInterop.Setup<bool>("sgHelper.isElementVisible", _ => true).SetResult(true);
+            // Camera 1 and 2 recorded today 00:10-04:10, whatever the hour: just after midnight the NVR's own recordings hold no whole minute of today yet
+            var nvr = Server.Nvrs[0];
+            lock (nvr)
+            {
+                foreach (var camera in nvr.Cameras.Take(2))
+                {
+                    camera.Recordings.Clear();
+                    camera.Recordings.Add(new NvrRecording(DateTime.Today.AddMinutes(10), DateTime.Today.AddMinutes(250)));
+                }
+            }
         }
 
         private IRenderedComponent<MainLayout> _Open(ConnectionInformation site, string camera)
