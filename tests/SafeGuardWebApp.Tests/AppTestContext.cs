@@ -36,6 +36,8 @@ namespace SafeGuardWebApp.Tests
 
         protected override void Dispose(bool disposing)
         {
+            // bunit asks the dispatcher to dispose the components while it holds the lock each render takes: asked on the browser thread, no render there waits on it
+            _dispatcher.InvokeAsync(() => Renderer.Dispose()).Wait();
             base.Dispose(disposing);
             _dispatcher.Dispose();
             Assert.Empty(_dispatcher.Errors);
