@@ -12,17 +12,20 @@ namespace SafeGuardWebApp.Tests
         public SearchStreamTests(StandInFixture fixture) : base(fixture)
         {
             JSInterop.Setup<bool>("sgHelper.isElementVisible", _ => true).SetResult(true);
-            // Camera 1 and 2 recorded today 00:10-04:10, whatever the hour: just after midnight the NVR's own recordings hold no whole minute of today yet
+            // Camera 1 and 2 recorded four hours of today, whatever the hour: just after midnight the NVR's own recordings hold no whole minute of today yet
             var nvr = Server.Nvrs[0];
             lock (nvr)
             {
                 foreach (var camera in nvr.Cameras.Take(2))
                 {
                     camera.Recordings.Clear();
-                    camera.Recordings.Add(new NvrRecording(DateTime.Today.AddMinutes(10), DateTime.Today.AddMinutes(250)));
+                    camera.Recordings.Add(new NvrRecording(_FirstRecorded, _FirstRecorded.AddHours(4)));
                 }
             }
         }
+
+        /// <summary>The first minute Camera 1 and 2 recorded today: the MP4 the page opens on.</summary>
+        private static DateTime _FirstRecorded => DateTime.Today.AddMinutes(10);
 
         private IRenderedComponent<MainLayout> _Open(ConnectionInformation site, string camera)
         {
@@ -31,18 +34,10 @@ namespace SafeGuardWebApp.Tests
 
         private static string _Playing(IRenderedComponent<MainLayout> cut) => cut.FindAll("video").Select(v => v.GetAttribute("src")).FirstOrDefault(s => !string.IsNullOrEmpty(s));
 
-        /// <summary>The first whole minute the camera recorded today: the MP4 the page opens on.</summary>
-        private static DateTime _FirstMinuteToday(NvrCamera camera)
-        {
-            var start = camera.Recordings.Where(r => r.End > DateTime.Today).Min(r => r.Start < DateTime.Today ? DateTime.Today : r.Start).AddTicks(TimeSpan.TicksPerMinute - 1);
-            return start.AddTicks(-(start.Ticks % TimeSpan.TicksPerMinute));
-        }
-
         [Fact]
         public async Task Opens_on_the_camera_passed_in_with_its_hours_and_the_MP4_of_the_first_recorded_minute()
         {
-            var camera = Server.Nvrs[0].Cameras[1];
-            var first = _FirstMinuteToday(camera);
+            var first = _FirstRecorded;
             var cut = _Open(SaveSite(), "1");
             cut.WaitForAssertion(() => Assert.Contains($"cam1_{first:yyyyMMdd_HHmm}", _Playing(cut)), TimeSpan.FromSeconds(8));
             Assert.Contains("Camera 2", cut.Markup);
@@ -78,7 +73,7 @@ namespace SafeGuardWebApp.Tests
             Act(cut, () => cut.Find("#speedsliderid").MouseUp());
             Assert.Equal(new object[] { id, 2.0 }, JSInterop.Invocations["sgHelper.setVideoPlaybackRate"].Last().Arguments);
 
-            var start = _FirstMinuteToday(Server.Nvrs[0].Cameras[0]);
+            var start = _FirstRecorded;
             Act(cut, () => cut.Find("#" + id).TriggerEvent("ontimeupdate", EventArgs.Empty));
             cut.WaitForAssertion(() => Assert.Contains(start.AddSeconds(12).ToString("yyyy MM dd HH:mm:ss"), cut.Markup));
         }
@@ -89,7 +84,7 @@ namespace SafeGuardWebApp.Tests
             var site = SaveSite();
             var cut = _Open(site, "0");
             cut.WaitForAssertion(() => Assert.NotNull(_Playing(cut)), TimeSpan.FromSeconds(8));
-            var hour = _FirstMinuteToday(Server.Nvrs[0].Cameras[0]);
+            var hour = _FirstRecorded;
             hour = hour.AddMinutes(-hour.Minute);
             int minute = cut.FindAll("#MinuteChart [id^=tblock]").Select(b => int.Parse(b.TextContent)).Last(m => NvrDevice.IsRecordedMinute(Server.Nvrs[0].Cameras[0], hour.AddMinutes(m)));
             Act(cut, () => cut.Find("#MinuteChart #tblock" + minute).MouseDown());
